@@ -1,0 +1,40 @@
+using System;
+using System.Runtime.InteropServices;
+
+namespace Brivonix.Data
+{
+	public class LibLZMADecoder : IDisposable
+	{
+		private unsafe lzma_stream* mpStreamDef;
+		private lzma_ret mDecoderSetupRet;
+		private bool mEndOfStream;
+		private unsafe void cl()
+		{
+			lzma_stream* t = mpStreamDef;
+			if (t != (lzma_stream*)0)
+			{
+				Module1.free(t);
+				// Cleared after freeing so a repeated Dispose does not free the same block twice.
+				mpStreamDef = (lzma_stream*)(long)0;
+			}
+		}
+		[return: MarshalAs(UnmanagedType.U1)]
+		public bool EndOfStream()
+		{
+			return mEndOfStream;
+		}
+		protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+		{
+			// The native stream is freed only when disposing is true.
+			if (disposing)
+			{
+				cl();
+			}
+		}
+		public void Dispose()
+		{
+			Dispose(true);
+			GC.SuppressFinalize(this);
+		}
+	}
+}

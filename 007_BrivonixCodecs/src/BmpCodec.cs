@@ -1,0 +1,10 @@
+namespace Brivonix.Codecs
+{
+	public class BmpCodec : ImgCodec
+	{
+		public BmpCodec()
+		{
+			this.CompressExtension = ".bmp";
+		}
+	}
+}

@@ -1,0 +1,13 @@
+namespace Brivonix.Codecs
+{
+	public class IMAAdpcmCodec : OpusCodec
+	{
+		public IMAAdpcmCodec()
+		{
+			CompressExtension = ".imaadpcm";
+			Priority = 0;
+
+			ApplicationType = SndType.Audio;
+		}
+	}
+}

@@ -1,0 +1,10 @@
+namespace Brivonix.Codecs
+{
+	public class JpgCodec : ImgCodec
+	{
+		public JpgCodec()
+		{
+			this.CompressExtension = ".jpg";
+		}
+	}
+}

@@ -1,0 +1,12 @@
+namespace Brivonix.Codecs
+{
+	public class PngCodec : ImgCodec
+	{
+		public PngCodec()
+		{
+			this.CompressExtension = ".png";
+		}
+	}
+
+
+}

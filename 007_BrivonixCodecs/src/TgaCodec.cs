@@ -1,0 +1,10 @@
+namespace Brivonix.Codecs
+{
+	public class TgaCodec : ImgCodec
+	{
+		public TgaCodec()
+		{
+			this.CompressExtension = ".tga";
+		}
+	}
+}

@@ -1,0 +1,10 @@
+namespace Brivonix.Codecs
+{
+	public class TiffCodec : ImgCodec
+	{
+		public TiffCodec()
+		{
+			this.CompressExtension = ".tiff";
+		}
+	}
+}

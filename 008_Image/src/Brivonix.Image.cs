@@ -1,0 +1,144 @@
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+using System.Security;
+
+internal class Module1
+{
+    /// <summary>
+    /// The SSE decoder takes an SSEWorkingData built by ConstructSSEWorkingData; HasSSE selects
+    /// between it and DecompressSuperJPEGBasic.
+    /// </summary>
+    [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    internal extern static unsafe int DecompressSuperJPEGSSE(int* p0, double* p1, int p2, int p3, int p4, int* p5, SSEWorkingData* p6, int p7, byte* p8);
+
+    [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    internal extern static unsafe SSEWorkingData* ConstructSSEWorkingData(SSEWorkingData* p0, int p1, double* p2);
+
+    /// <summary>
+    /// Releases data made by ConstructSSEWorkingData.
+    /// </summary>
+    [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    internal extern static unsafe void DestroySSEWorkingData(SSEWorkingData* p0);
+
+    [SuppressUnmanagedCodeSecurity]
+    [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal extern static bool HasSSE();
+
+    [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    internal extern static unsafe int DecompressSuperJPEGBasic(int* p0, double* p1, int p2, int p3, int p4, int* p5, double* p6, int p7, byte* p8);
+
+    [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    internal static unsafe extern void ProcessPixels(byte* p0, int p1, int p2, void* p3, int p4, float* p5);
+
+    /// <summary>
+    /// Formats listed here are stored as fixed-size blocks; DDS_xxxA, DDS_Lxxx, DDS_LxxA, DDS_RGBx
+    /// and DDS_RGBA are not, so they fall through to false.
+    /// </summary>
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static bool IsCompressedFormat(DDS.c.pixel_format fmt)
+    {
+        switch (fmt)
+        {
+            case DDS.c.pixel_format.DDS_BC7_TYPELESS:
+            case DDS.c.pixel_format.DDS_BC7_UNORM:
+            case DDS.c.pixel_format.DDS_BC7_UNORM_SRGB:
+            case DDS.c.pixel_format.DDS_ATI1:
+            case DDS.c.pixel_format.DDS_DXT1:
+            case DDS.c.pixel_format.DDS_ATI2:
+            case DDS.c.pixel_format.DDS_DXT2:
+            case DDS.c.pixel_format.DDS_DXT3:
+            case DDS.c.pixel_format.DDS_DXT4:
+            case DDS.c.pixel_format.DDS_DXT5:
+            case DDS.c.pixel_format.DDS_DX1A:
+            case DDS.c.pixel_format.DDS_AGBR:
+            case DDS.c.pixel_format.DDS_xGBR:
+            case DDS.c.pixel_format.DDS_xGxR:
+            case DDS.c.pixel_format.DDS_A2XY:
+            case DDS.c.pixel_format.DDS_CCxY:
+                return true;
+        }
+        return false;
+    }
+
+    /// <summary>
+    /// Returns 0 for any format not listed, so a caller multiplying by this gets a zero-sized
+    /// surface rather than an error.
+    /// </summary>
+    internal static uint GetBitsPerPixel(DDS.c.pixel_format fmt)
+    {
+        switch (fmt)
+        {
+            // Block formats report average bits per pixel: an 8-byte block covering 16 pixels
+            // gives 64 / 16 = 4.
+            case DDS.c.pixel_format.DDS_DX1A:
+            case DDS.c.pixel_format.DDS_ATI1:
+            case DDS.c.pixel_format.DDS_DXT1:
+                return 4U;
+            // A 16-byte block over 16 pixels gives 128 / 16 = 8, the same figure as the one-byte
+            // uncompressed DDS_xxxA and DDS_Lxxx.
+            case DDS.c.pixel_format.DDS_ATI2:
+            case DDS.c.pixel_format.DDS_BC7_TYPELESS:
+            case DDS.c.pixel_format.DDS_BC7_UNORM:
+            case DDS.c.pixel_format.DDS_BC7_UNORM_SRGB:
+            case DDS.c.pixel_format.DDS_DXT2:
+            case DDS.c.pixel_format.DDS_DXT3:
+            case DDS.c.pixel_format.DDS_DXT4:
+            case DDS.c.pixel_format.DDS_DXT5:
+            case DDS.c.pixel_format.DDS_xGxR:
+            case DDS.c.pixel_format.DDS_xxxA:
+            case DDS.c.pixel_format.DDS_AGBR:
+            case DDS.c.pixel_format.DDS_xGBR:
+            case DDS.c.pixel_format.DDS_A2XY:
+            case DDS.c.pixel_format.DDS_CCxY:
+            case DDS.c.pixel_format.DDS_Lxxx:
+                return 8U;
+            case DDS.c.pixel_format.DDS_LxxA:
+                return 16U;
+            case DDS.c.pixel_format.DDS_RGBx:
+                return 24U;
+            case DDS.c.pixel_format.DDS_RGBA:
+                return 32U;
+        }
+        return 0U;
+    }
+
+    /// <summary>
+    /// Bytes per block for block-compressed formats; every other format, including uncompressed
+    /// ones, returns 0.
+    /// </summary>
+    internal static uint GetBlockSize(DDS.c.pixel_format fmt)
+    {
+        switch (fmt)
+        {
+            // These formats share 8-byte blocks, matching their 4 bits per pixel in
+            // GetBitsPerPixel.
+            case DDS.c.pixel_format.DDS_DXT1:
+            case DDS.c.pixel_format.DDS_ATI1:
+            case DDS.c.pixel_format.DDS_DX1A:
+                return 8U;
+            // These formats use 16-byte blocks; keep this list in step with IsCompressedFormat and
+            // the 8-bit group above.
+            case DDS.c.pixel_format.DDS_BC7_TYPELESS:
+            case DDS.c.pixel_format.DDS_BC7_UNORM:
+            case DDS.c.pixel_format.DDS_BC7_UNORM_SRGB:
+            case DDS.c.pixel_format.DDS_ATI2:
+            case DDS.c.pixel_format.DDS_DXT2:
+            case DDS.c.pixel_format.DDS_DXT3:
+            case DDS.c.pixel_format.DDS_DXT4:
+            case DDS.c.pixel_format.DDS_DXT5:
+            case DDS.c.pixel_format.DDS_xGBR:
+            case DDS.c.pixel_format.DDS_AGBR:
+            case DDS.c.pixel_format.DDS_xGxR:
+            case DDS.c.pixel_format.DDS_A2XY:
+            case DDS.c.pixel_format.DDS_CCxY:
+                return 16U;
+        }
+        return 0U;
+    }
+}
