@@ -90,7 +90,7 @@ namespace Brivonix.Math
                 value |= bit << i;
             }
 
-            if (signExtend)
+            if (signExtend && numBits < 32)
             {
                 // Copies the last bit read, the sign, into the bits above numBits.
                 var sext = (bit << 31) >> (31 - numBits);
@@ -216,7 +216,7 @@ namespace Brivonix.Math
             {
                 UInt32 lastBits = bits_[lastByte_];
 
-                var remainingBits = (1 + (31 - lastBit_) / 8);
+                var remainingBits = (31 - lastBit_ + 7) / 8;
 
                 for (int k = 0; k < remainingBits; ++k)
                 {

@@ -282,10 +282,9 @@ namespace Brivonix.Math
 
 
             // A normal with Z equal to -1 means clockwise winding. Swapping two corners makes the
-            // -60 degree rotation push each equilateral point outward, not inward. Exact float
-            // compare.
-            if (normal_v[2] == -1.0f ||
-                    normal_v2[2] == -1.0f)
+            // -60 degree rotation push each equilateral point outward, not inward.
+            if (normal_v[2] < 0f ||
+                    normal_v2[2] < 0f)
             {
                 Vector4f temp_vec = new Vector4f();
                 temp_vec[0] = t_v2[0];

@@ -117,8 +117,8 @@ namespace Brivonix.Math
         }
 
         /// <summary>
-        /// Linear interpolation onto 1000 points. xValues must be increasing, and each step may
-        /// advance at most one interval. After advancing, the point snaps to the sample value.
+        /// Linear interpolation onto 1000 points. xValues must be increasing; each step advances
+        /// over every interval it has passed.
         /// </summary>
         private float[][] Expand(float[] yValues, float[] xValues)
         {
@@ -134,10 +134,9 @@ namespace Brivonix.Math
                 float currentX = xStep * x + xMin;
 
 
-                if (currentX >= xValues[startIndex + 1])
+                while (startIndex + 2 < xValues.Length && currentX >= xValues[startIndex + 1])
                 {
                     startIndex++;
-                    currentX = xValues[startIndex];
                 }
 
                 var alpha = (currentX - xValues[startIndex]) / (xValues[startIndex + 1] - xValues[startIndex]);
