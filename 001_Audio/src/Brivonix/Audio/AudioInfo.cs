@@ -6,7 +6,7 @@ using System.Runtime.InteropServices;
 
 namespace Brivonix.Audio
 {
-	public class AudioInfo
+	public partial class AudioInfo
 	{
 		/// <summary>
 		/// Reads the first four bytes of the native block as the channel count.
