@@ -31,5 +31,65 @@ namespace Brivonix.Tests.Utils
                 dir.Delete(true);
             }
         }
+
+        [Fact]
+        public void FileLoggerAppendsStampedMessages()
+        {
+            var file = Path.GetTempFileName();
+            var logger = new FileLogger(file);
+            Log.AddLogger(logger);
+            Log.Add("first");
+            Log.Add(new FileNotFoundException("gone", "x.dat"));
+            Log.RemoveLogger(logger);
+            Log.Add("after removal");
+            var lines = File.ReadAllLines(file);
+            File.Delete(file);
+            Assert.Equal(2, lines.Length);
+            Assert.Matches(@"^\d{4}/\d\d/\d\d \d\d:\d\d:\d\d\.\d{6}  first$", lines[0]);
+            Assert.EndsWith("System.IO.FileNotFoundException : gone: x.dat", lines[1]);
+        }
+
+        [Fact]
+        public void ArchHelpersMapNames()
+        {
+            Assert.Equal(Arch.x64, ArchHelpers.From("AMD64"));
+            Assert.Equal(Arch.x86, ArchHelpers.From("X86"));
+            Assert.Equal(Arch.Unknown, ArchHelpers.From((string)null));
+            Assert.Equal(Arch.x64, ArchHelpers.From(ProcessorArchitecture.Amd64));
+            Assert.Equal(Arch.Unknown, ArchHelpers.From(ProcessorArchitecture.MSIL));
+            Assert.Equal(Environment.Is64BitOperatingSystem ? Arch.x64 : Arch.x86, ArchHelpers.FromOS());
+        }
+
+        [Fact]
+        public void AsyncResultCompletesOnceAndCallsBack()
+        {
+            int calls = 0;
+            var result = new AsyncResult(r => calls++, "state");
+            Assert.False(result.AsyncWaitHandle.WaitOne(0));
+            result.Complete();
+            result.Complete();
+            Assert.Equal(1, calls);
+            Assert.True(result.IsCompleted);
+            Assert.True(result.AsyncWaitHandle.WaitOne(0));
+            Assert.Equal("state", result.AsyncState);
+        }
+
+        [Fact]
+        public void StreamCopyCopiesAndAStoppedCopyDoesNotFinish()
+        {
+            var dest = new MemoryStream();
+            long counted = 0;
+            var copy = new StreamCopy(new MemoryStream(new byte[200000]), dest, null);
+            copy.BytesWritten += (s, e) => counted += e.ByteCount;
+            copy.EndCopy(copy.BeginCopy(null, null));
+            Assert.Equal(200000, dest.Length);
+            Assert.Equal(200000, counted);
+            copy.Dispose();
+            Assert.False(dest.CanWrite);
+
+            var stopped = new StreamCopy(new MemoryStream(new byte[200000]), new MemoryStream(), null);
+            stopped.Stop();
+            Assert.Throws<OperationCanceledException>(() => stopped.EndCopy(stopped.BeginCopy(null, null)));
+        }
     }
 }
