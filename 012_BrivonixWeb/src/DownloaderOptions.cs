@@ -12,6 +12,9 @@ namespace Brivonix.Web
         UseCache = 1 << 0,
         StreamOnly = 1 << 1,
         SetLanguage = 1 << 2,
-        ContentLengthRequired = 1 << 3
+        ContentLengthRequired = 1 << 3,
+        CheckCache = UseCache,
+        Direct = 1 << 4,
+        ReportConnectProgress = 1 << 5
     }
 }

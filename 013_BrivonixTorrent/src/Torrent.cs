@@ -4,7 +4,7 @@ using Brivonix.Torrent.Internal;
 
 namespace Brivonix.Torrent
 {
-	public class Torrent : IDisposable
+	public partial class Torrent : IDisposable
 	{
 		unsafe ITorrent *pTorrent_;
 		TorrentMan      pTorrentMan_;

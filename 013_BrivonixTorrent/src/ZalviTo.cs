@@ -55,7 +55,7 @@ namespace Brivonix.Torrent
         }
     }
 
-    public unsafe class TorrentGenerator : IDisposable
+    public unsafe partial class TorrentGenerator : IDisposable
     {
         /// <summary>
         /// Byte size of the native block. The same value goes to both Allocate and Delete so they
