@@ -134,7 +134,7 @@ namespace Brivonix.Service
         {
             // ReceiveTimeout is set to MaxValue on every channel here so that idle connections are
             // not dropped by the default timeout.
-            NetNamedPipeBinding binding = new NetNamedPipeBinding(NetNamedPipeSecurityMode.None);
+            NetTcpBinding binding = new NetTcpBinding(SecurityMode.None);
             binding.ReceiveTimeout = TimeSpan.MaxValue;
             EndpointAddress ep = new EndpointAddress(DataDeliveryHost);
 
@@ -147,7 +147,7 @@ namespace Brivonix.Service
 
         private static void Connect()
         {
-            NetNamedPipeBinding binding = new NetNamedPipeBinding(NetNamedPipeSecurityMode.None);
+            NetTcpBinding binding = new NetTcpBinding(SecurityMode.None);
             binding.ReceiveTimeout = TimeSpan.MaxValue;
             EndpointAddress ep = new EndpointAddress(DataDeliveryHost);
 
