@@ -46,8 +46,8 @@ namespace Brivonix.UI
         {
             try
             {
-                Mutex mx = Mutex.OpenExisting(gsMutexName_);
-                return true;
+                using (Mutex mx = Mutex.OpenExisting(gsMutexName_))
+                    return true;
             }
             catch (WaitHandleCannotBeOpenedException ex)
             {
