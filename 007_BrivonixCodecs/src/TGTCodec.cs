@@ -152,7 +152,7 @@ namespace Brivonix.Codecs
         {
           DdsImage ddsImage = ImageManager.Load(uppperMipsDdsStream, ".dds") as DdsImage;
           // Files matching IsNormalMap are encoded as full RGBA.
-          ITGTexture tgtImage = Encode(ddsImage, quality, chromaQuality, IsNormalMap.IsMatch(inputFile), Path.GetFileName(inputFile));
+          ITGTexture tgtImage = Encode(ddsImage, chromaQuality, quality, IsNormalMap.IsMatch(inputFile), Path.GetFileName(inputFile));
           if (tgtImage == null)
             return null;
           using (FileStream output = new FileStream(outputFilename, FileMode.Create, FileAccess.Write))
@@ -172,7 +172,7 @@ namespace Brivonix.Codecs
           using (Stream lowerMipsDdsStream = new FileStream(lowerMipsFilename, FileMode.Open, FileAccess.Read, FileShare.Read))
           {
             DdsImage ddsImage = ImageManager.Load(lowerMipsDdsStream, ".dds") as DdsImage;
-            ITGTexture tgtImage = Encode(ddsImage, quality, chromaQuality, IsNormalMap.IsMatch(inputFile), Path.GetFileName(inputFile));
+            ITGTexture tgtImage = Encode(ddsImage, chromaQuality, quality, IsNormalMap.IsMatch(inputFile), Path.GetFileName(inputFile));
             if (tgtImage == null)
               return null;
             using (FileStream output = new FileStream(qualityFilename, FileMode.Create, FileAccess.Write))
@@ -214,7 +214,7 @@ namespace Brivonix.Codecs
         return null;
 
       // SourceFormat is what Decompress uses to choose the DXT variant when rebuilding the DDS.
-      tgtImage.UserData.Add("SourceFormat", ddsImage.Header.Pf.FourCCType.ToString());
+      tgtImage.UserData.Add("SourceFormat", ddsImage.Header.Pf.FourCCType.ToString().Replace("FourCC_", ""));
       // check if Reserved1 holds useful data
       bool hasData = false;
       // Reserved1 is stored only if some entry is nonzero. An all-zero block is left out and comes

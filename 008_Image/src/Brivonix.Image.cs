@@ -2,39 +2,33 @@ using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Security;
 
-internal class Module1
+internal partial class Module1
 {
     /// <summary>
     /// The SSE decoder takes an SSEWorkingData built by ConstructSSEWorkingData; HasSSE selects
     /// between it and DecompressSuperJPEGBasic.
     /// </summary>
-    [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    internal extern static unsafe int DecompressSuperJPEGSSE(int* p0, double* p1, int p2, int p3, int p4, int* p5, SSEWorkingData* p6, int p7, byte* p8);
+    internal static unsafe partial int DecompressSuperJPEGSSE(int* p0, double* p1, int p2, int p3, int p4, int* p5, SSEWorkingData* p6, int p7, byte* p8);
 
-    [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    internal extern static unsafe SSEWorkingData* ConstructSSEWorkingData(SSEWorkingData* p0, int p1, double* p2);
+    internal static unsafe partial SSEWorkingData* ConstructSSEWorkingData(SSEWorkingData* p0, int p1, double* p2);
 
     /// <summary>
     /// Releases data made by ConstructSSEWorkingData.
     /// </summary>
-    [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    internal extern static unsafe void DestroySSEWorkingData(SSEWorkingData* p0);
+    internal static unsafe partial void DestroySSEWorkingData(SSEWorkingData* p0);
 
     [SuppressUnmanagedCodeSecurity]
-    [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
     [return: MarshalAs(UnmanagedType.U1)]
-    internal extern static bool HasSSE();
+    internal static partial bool HasSSE();
 
-    [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    internal extern static unsafe int DecompressSuperJPEGBasic(int* p0, double* p1, int p2, int p3, int p4, int* p5, double* p6, int p7, byte* p8);
+    internal static unsafe partial int DecompressSuperJPEGBasic(int* p0, double* p1, int p2, int p3, int p4, int* p5, double* p6, int p7, byte* p8);
 
-    [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    internal static unsafe extern void ProcessPixels(byte* p0, int p1, int p2, void* p3, int p4, float* p5);
+    internal static unsafe partial void ProcessPixels(byte* p0, int p1, int p2, void* p3, int p4, float* p5);
 
     /// <summary>
     /// Formats listed here are stored as fixed-size blocks; DDS_xxxA, DDS_Lxxx, DDS_LxxA, DDS_RGBx
