@@ -45,7 +45,8 @@ namespace Brivonix.Codecs
 
 		public override string Decompress(string srcFile, string outputFilename)
 		{
-			Entry.DecodeOgg(srcFile, outputFilename);
+			if (!Entry.DecodeOgg(srcFile, outputFilename))
+				return null;
             return outputFilename;
         }
 	}

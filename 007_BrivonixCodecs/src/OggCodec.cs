@@ -18,15 +18,15 @@ namespace Brivonix.Codecs
 
 			var outputExt = Path.GetExtension(outputFilename);
 			var outputFile = outputFilename.Replace(outputExt, ".wav");
-			outputFile = base.Decompress(srcFile, outputFile);
+			var decoded = base.Decompress(srcFile, outputFile);
 
 			var opusCodec = new OpusCodec();
 
-			opusCodec.Compress(outputFile, outputFilename, qualityDir);
+			var res = (decoded == null) ? null : opusCodec.Compress(outputFile, outputFilename, qualityDir);
 
 			File.Delete(outputFile);
 
-			return outputFilename;
+			return res;
 		}
 
 		public override string Decompress(string srcFile, string outputFilename)

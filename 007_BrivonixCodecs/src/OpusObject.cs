@@ -66,7 +66,7 @@ namespace Brivonix.Codecs
 		{
 			int sampleRate = 0;
 
-			if (samples <= 48000 && samples > 24000)
+			if (samples > 24000)
 				sampleRate = 48000;
 			else if (samples <= 24000 && samples > 16000)
 				sampleRate = 24000;
@@ -177,7 +177,7 @@ namespace Brivonix.Codecs
 							chunk.offset = reader.ReadInt32();
 
 							var length = reader.ReadInt32();
-							byte[] audioData = null;
+							byte[] audioData = new byte[0];
 
 							if (length > 0)
 							{
@@ -312,10 +312,10 @@ namespace Brivonix.Codecs
 			opusObj.Bitrate = bitRate;
 			opusObj.CompressionType = compressionType + "\0";
 			opusObj.Extras = new Dictionary<ChunkInfo, byte[]>();
-			opusObj.SourceAudioFormat = srcWav.AudioType;
+			opusObj.SourceAudioFormat = (srcWav ?? pcmWav).AudioType;
 
 			// keep the original chunks so the source file can be rebuilt
-			foreach (var chunk in srcWav.ListChunks())
+			foreach (var chunk in (srcWav ?? pcmWav).ListChunks())
 			{
 				byte[] chunkData = null;
 				if (chunk.name != "data")
