@@ -43,12 +43,12 @@ namespace Brivonix.Audio
 		}
 
 		unsafe Block* Native { get { return (Block*)info_; } }
-		unsafe State Chunks { get { return StateOf(info_); } }
+		unsafe State Contents { get { return StateOf(info_); } }
 
-		public int AudioType { get { return BitConverter.ToUInt16(Chunks.fmt, 0); } }
-		public int Channels { get { return BitConverter.ToUInt16(Chunks.fmt, 2); } }
-		public int SampleRate { get { return BitConverter.ToInt32(Chunks.fmt, 4); } }
-		public int BitsPerSample { get { return BitConverter.ToUInt16(Chunks.fmt, 14); } }
+		public int AudioType { get { return BitConverter.ToUInt16(Contents.fmt, 0); } }
+		public int Channels { get { return BitConverter.ToUInt16(Contents.fmt, 2); } }
+		public int SampleRate { get { return BitConverter.ToInt32(Contents.fmt, 4); } }
+		public int BitsPerSample { get { return BitConverter.ToUInt16(Contents.fmt, 14); } }
 		public unsafe long FileSize { get { return Native->fileSize; } }
 
 		static unsafe WAVData* Create_Format(int nChannels, int samplesPerSec, int bitsPerSample, int format)
@@ -152,7 +152,7 @@ namespace Brivonix.Audio
 
 			var wav = new WavData();
 			wav.info_ = Create_Format(fmt);
-			var state = wav.Chunks;
+			var state = wav.Contents;
 			state.chunks = chunks;
 			wav.Native->fileSize = fileData.Length;
 			wav.Native->duration = DataDuration(state);
@@ -161,7 +161,7 @@ namespace Brivonix.Audio
 
 		public ChunkInfo[] ListChunks()
 		{
-			return Chunks.chunks.Select(c => new ChunkInfo { name = c.name, offset = c.offset, size = c.size }).ToArray();
+			return Contents.chunks.Select(c => new ChunkInfo { name = c.name, offset = c.offset, size = c.size }).ToArray();
 		}
 
 		public byte[] ExtractChunk(byte[] fileData, ChunkInfo chunk)
@@ -176,7 +176,7 @@ namespace Brivonix.Audio
 		/// </summary>
 		public void Write(byte[] output)
 		{
-			var state = Chunks;
+			var state = Contents;
 			WriteHeader(output, 0, "RIFF", (int)FileSize - 8);
 			Encoding.ASCII.GetBytes("WAVE", 0, 4, output, 8);
 			WriteHeader(output, 12, "fmt ", state.fmt.Length);
@@ -196,7 +196,7 @@ namespace Brivonix.Audio
 		/// </summary>
 		public void WriteChunk(int index, byte[] chunkData, byte[] output)
 		{
-			var chunk = Chunks.chunks[index];
+			var chunk = Contents.chunks[index];
 			Buffer.BlockCopy(chunkData, 0, output, (int)chunk.offset + 8, chunk.size);
 		}
 	}
