@@ -152,7 +152,8 @@ namespace Brivonix.Web
                 }
                 else if (header == "If-Modified-Since")
                 {
-                    if (hreq.IfModifiedSince != DateTime.MinValue)
+                    // Mono reports the current time for an unset If-Modified-Since, so presence is read from Headers
+                    if (req.Headers.AllKeys.Contains(header))
                     {
                         txt += hreq.IfModifiedSince.ToUniversalTime().ToString("r");
                     }
