@@ -12,6 +12,7 @@ namespace Brivonix.Tests.Delivery
 {
     using Analytics = Brivonix.Analytics.Client.Analytics;
 
+    [Collection("Analytics")]
     public class AnalyticsTests : IDisposable
     {
         private static readonly string Key = Convert.ToBase64String(Encoding.UTF8.GetBytes("analytics-test-key"));
