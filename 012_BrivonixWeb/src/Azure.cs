@@ -152,7 +152,7 @@ namespace Brivonix.Web
                 }
                 else if (header == "If-Modified-Since")
                 {
-                    if (hreq.IfModifiedSince != DateTime.MinValue)
+                    if (hreq.Headers["If-Modified-Since"] != null) // Mono reads an unset one as now
                     {
                         txt += hreq.IfModifiedSince.ToUniversalTime().ToString("r");
                     }

@@ -158,7 +158,7 @@ namespace Brivonix.Web
                 if (long.TryParse(str_cl, out cl))
                     ContentLength = cl;
             }
-            else
+            else if (httpres == null || httpres.StatusCode != HttpStatusCode.NotModified)
             {
                 ContentLength = res.ContentLength;
             }

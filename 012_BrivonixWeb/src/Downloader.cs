@@ -570,13 +570,6 @@ namespace Brivonix.Web
             }
             catch { }
 
-            if(httpRes.ContentLength == 0)
-            {
-                var tcs = new TaskCompletionSource<DownloadedArgs>();
-                tcs.TrySetResult(args_);
-                return tcs.Task;
-            }
-
             src_ = httpRes.GetResponseStream();
 
             if (streamOnly_)

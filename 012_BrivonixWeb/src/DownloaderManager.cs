@@ -62,7 +62,7 @@ namespace Brivonix.Web
             ServicePointManager.DefaultConnectionLimit = 4;
             ServicePointManager.MaxServicePointIdleTime = 1000; // ms
             ServicePointManager.DnsRefreshTimeout = 30000;      // ms
-            ServicePointManager.EnableDnsRoundRobin = true;
+            try { ServicePointManager.EnableDnsRoundRobin = true; } catch (NotImplementedException) { } // Mono lacks it
             ServicePointManager.SetTcpKeepAlive(false, 0, 0);
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
 
@@ -256,7 +256,7 @@ namespace Brivonix.Web
             string fullPath = Path.GetFullPath(filename);
             if (fullPath == Path.GetDirectoryName(fullPath) + Path.DirectorySeparatorChar) 
             {
-                filename = Path.Combine(fullPath, "index");
+                filename = Path.Combine(filename, "index");
             }
 
             return filename;

@@ -55,7 +55,7 @@ namespace Brivonix.Web
                 }
 
                 // Replace removes every occurrence of baseDir, not only the leading one.
-                string rpath = file.Replace(baseDir, "");
+                string rpath = SanitizePath(file).Replace(baseDir, "");
                 string torrentFile = Path.Combine(outputDir, rpath) + ".torrent";
                 int pieceSize = CalcPieceSize();
 
@@ -75,7 +75,7 @@ namespace Brivonix.Web
 
         private string SanitizePath(string path)
         {
-            return path.Replace("/", @"\");
+            return path.Replace(Path.AltDirectorySeparatorChar, Path.DirectorySeparatorChar);
         }
     }
 }
