@@ -203,25 +203,28 @@ namespace Brivonix.Torrent.Internal
 				jobs_.Remove(job);
 		}
 
-		public void Pause()
+		/// <summary>
+		/// A copy, since handlers raised from Pause and Resume may remove torrents.
+		/// </summary>
+		List<TorrentJob> Jobs()
 		{
 			lock (jobs_)
-				jobs_.ForEach(j => j.Pause(false));
+				return jobs_.ToList();
+		}
+
+		public void Pause()
+		{
+			Jobs().ForEach(j => j.Pause(false));
 		}
 
 		public void Resume()
 		{
-			lock (jobs_)
-				jobs_.ForEach(j => j.Resume());
+			Jobs().ForEach(j => j.Resume());
 		}
 
 		public void Close()
 		{
-			lock (jobs_)
-			{
-				jobs_.ForEach(j => j.Stop());
-				jobs_.Clear();
-			}
+			Jobs().ForEach(Remove);
 		}
 	}
 
@@ -254,6 +257,9 @@ namespace Brivonix.Torrent.Internal
 		public long Length { get { return meta_.Length; } }
 		public long BytesDownloaded { get { return Interlocked.Read(ref downloaded_); } }
 		string FullPath { get { return Path.GetFullPath(Path.Combine(contentDir_, meta_.Name)); } }
+
+		/// <summary>The Torrent registered under this hash, which the events go to.</summary>
+		Torrent Owner { get { return session_.Man.GetTorrentForHash(Hash); } }
 
 		public IEnumerable<TorrentFile> GetFiles()
 		{
@@ -320,24 +326,48 @@ namespace Brivonix.Torrent.Internal
 		void Raise(TorrentState old, TorrentState s)
 		{
 			session_.Log(Name + " " + old + " -> " + s);
-			var t = session_.Man.GetTorrentForHash(Hash);
+			var t = Owner;
 			if (t != null)
 				t.OnStateChanged(old, s);
 		}
 
 		void Run()
 		{
+			// An exception must not end the process from this thread: it is logged.
+			try
+			{
+				Transfer();
+			}
+			catch (Exception e)
+			{
+				session_.Log(Name + ": " + e);
+			}
+		}
+
+		void Transfer()
+		{
 			// Events reach the Torrent through the manager's map, and its owner subscribes after
 			// AddTorrent returns, so the first state change waits for a handler (at most 5 s).
 			for (int i = 0; i < 250 && !stopped_; i++)
 			{
-				var t = session_.Man.GetTorrentForHash(Hash);
+				var t = Owner;
 				if (t != null && t.HasStateHandler)
 					break;
 				Thread.Sleep(20);
 			}
 			int count = meta_.Pieces.Length / 20;
-			var have = Check(count);
+			bool[] have;
+			try
+			{
+				have = Check(count);
+			}
+			catch (IOException e)
+			{
+				var t = Owner;
+				if (t != null)
+					t.OnDiskError(FullPath, e);
+				return;
+			}
 			if (have.All(h => h))
 			{
 				SetState(TorrentState.Seeding);
@@ -436,7 +466,7 @@ namespace Brivonix.Torrent.Internal
 			{
 				go_.Reset();
 				session_.Log(Name + ": " + e.Message);
-				var t = session_.Man.GetTorrentForHash(Hash);
+				var t = Owner;
 				if (t != null)
 					t.OnNetworkError(e.Message);
 				return false;
@@ -454,7 +484,7 @@ namespace Brivonix.Torrent.Internal
 			catch (Exception e)
 			{
 				go_.Reset();
-				var t = session_.Man.GetTorrentForHash(Hash);
+				var t = Owner;
 				if (t != null)
 					t.OnDiskError(FullPath, e as IOException ?? new IOException(e.Message, e));
 				return false;

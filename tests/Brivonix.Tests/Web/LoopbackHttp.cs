@@ -12,7 +12,13 @@ using Xunit;
 namespace Brivonix.Tests.Web
 {
     [CollectionDefinition("Web", DisableParallelization = true)]
-    public class WebCollection { }
+    public class WebCollection : ICollectionFixture<WebCollection.TempRoot>
+    {
+        public sealed class TempRoot : IDisposable
+        {
+            public void Dispose() { Directory.Delete(LoopbackHttp.Root, true); }
+        }
+    }
 
     /// <summary>
     /// A small HTTP/1.1 server on 127.0.0.1 (a free port), one request per connection; it
@@ -71,9 +77,12 @@ namespace Brivonix.Tests.Web
             return reply;
         }
 
+        internal static readonly string Root = Path.Combine(Path.GetTempPath(), "bwt-" + Guid.NewGuid().ToString("N"));
+
+        /// <summary>A new folder under one temporary root, removed after the Web tests.</summary>
         public static string NewDir()
         {
-            return Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "bwt-" + Guid.NewGuid().ToString("N"))).FullName;
+            return Directory.CreateDirectory(Path.Combine(Root, Guid.NewGuid().ToString("N"))).FullName;
         }
 
         public static byte[] Bytes(int n)

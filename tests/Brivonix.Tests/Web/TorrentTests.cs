@@ -20,7 +20,7 @@ namespace Brivonix.Tests.Web
         public TorrentTests()
         {
             // TorrentsState reads the registry; Mono keeps it in files.
-            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Path.GetTempPath(), "bwt-registry"));
+            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(NewDir(), "registry"));
         }
 
         /// <summary>Writes base/sub/f.bin and its .torrent under out/sub.</summary>
@@ -78,6 +78,20 @@ namespace Brivonix.Tests.Web
                 Assert.Equal(new[] { "bytes=" + Piece + "-" + (2 * Piece - 1), "bytes=" + 2 * Piece + "-" + (data.Length - 1) },
                     http.Requests("/seed2/f.bin").Select(q => q.Headers["Range"]));
                 multi.Dispose();
+            }
+        }
+
+        [Fact]
+        public void ASeedThatFailsFaultsRunWithPeeringFail()
+        {
+            var dir = NewDir();
+            var torrent = File.ReadAllBytes(Generate(Path.Combine(dir, "pub"), Path.Combine(dir, "pub"), Bytes(1000)));
+            using (var http = new LoopbackHttp(r => r.Path.EndsWith(".torrent") ? Ok(torrent) : new Reply { Code = 404 }))
+            using (var t = new Brivonix.Web.Torrent(() => WebRequest.Create(http.Url + "t/f.bin.torrent"), Path.Combine(dir, "cache"), "x"))
+            {
+                t.HttpUrl = new Uri(http.Url + "seed/");
+                var e = Assert.Throws<AggregateException>(() => t.Run().Wait(10000));
+                Assert.IsType<PeeringFailException>(e.InnerException);
             }
         }
 
