@@ -152,8 +152,7 @@ namespace Brivonix.Web
                 }
                 else if (header == "If-Modified-Since")
                 {
-                    // Mono reports the current time for an unset If-Modified-Since, so presence is read from Headers
-                    if (req.Headers.AllKeys.Contains(header))
+                    if (hreq.Headers["If-Modified-Since"] != null) // Mono reads an unset one as now
                     {
                         txt += hreq.IfModifiedSince.ToUniversalTime().ToString("r");
                     }
