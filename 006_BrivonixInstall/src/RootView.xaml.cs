@@ -105,12 +105,15 @@ namespace Brivonix.Install
 
         /// <summary>
         /// Closing goes ahead only when the model agrees to cancel the install; otherwise the
-        /// window stays open.
+        /// window stays open. Agreeing during an apply cancels it, as CancelCommand does, and the
+        /// window stays until the engine has rolled back.
         /// </summary>
         protected override void OnClosing(System.ComponentModel.CancelEventArgs e)
         {
             if (!model_.MaybeCancel())
                 e.Cancel = true;
+            else if (model_.CancelEnabled)
+                e.Cancel = model_.Cancelled = true;
             else
                 e.Cancel = false;
         }

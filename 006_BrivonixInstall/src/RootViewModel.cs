@@ -456,7 +456,7 @@ namespace Brivonix.Install
             m_.Bootstrapper.PlanBegin += new EventHandler<PlanBeginEventArgs>(PlanBegin);
             m_.Bootstrapper.PlanPackageComplete += new EventHandler<PlanPackageCompleteEventArgs>(PlanPackageComplete);
             m_.Bootstrapper.ApplyPhaseCount += new EventHandler<ApplyPhaseCountArgs>(ApplyPhaseCount);
-            m_.Bootstrapper.Progress += new EventHandler<ProgressEventArgs>(ApplyProgress);
+            m_.Bootstrapper.Progress += new EventHandler<Microsoft.Tools.WindowsInstallerXml.Bootstrapper.ProgressEventArgs>(ApplyProgress);
             m_.Bootstrapper.CacheAcquireProgress += new EventHandler<CacheAcquireProgressEventArgs>(CacheAcquireProgress);
             m_.Bootstrapper.CacheComplete += new EventHandler<CacheCompleteEventArgs>(CacheComplete);
             m_.Bootstrapper.DetectBegin += new EventHandler<DetectBeginEventArgs>(DetectBegin);
@@ -761,7 +761,7 @@ namespace Brivonix.Install
         }
 
 
-        private void ApplyProgress(object sender, ProgressEventArgs e)
+        private void ApplyProgress(object sender, Microsoft.Tools.WindowsInstallerXml.Bootstrapper.ProgressEventArgs e)
         {
             lock (this)
             {
@@ -908,8 +908,10 @@ namespace Brivonix.Install
             }
             else
             {
+                m_.Result = e.Status;
                 this.State = InstallationState.Failed;
             }
+            if (InstallationState.Failed == this.State) WixBA.MaybeClose();
 
         }
 
@@ -936,7 +938,9 @@ namespace Brivonix.Install
             }
             else
             {
+                m_.Result = e.Status;
                 this.State = InstallationState.Failed;
+                WixBA.MaybeClose();
             }
         }
 
@@ -1128,7 +1132,7 @@ namespace Brivonix.Install
                 foreach (ManagementObject m in queryCollection)
                 {
                     string startMode = m.GetPropertyValue("StartMode").ToString();
-                    return startMode == "Auto" ? "Automatic" : "Manual";
+                    return startMode == "Auto" ? "Automatic" : startMode;
                 }
             }
             catch (Exception ex)
@@ -1143,6 +1147,7 @@ namespace Brivonix.Install
 
         private void DisplayGenericErrorDialog(Microsoft.Tools.WindowsInstallerXml.Bootstrapper.ErrorEventArgs e)
         {
+            if (m_.Command.Display != Display.Full) return;
             InstallerGenericErrorDialogEvent genericDialogEvent = new InstallerGenericErrorDialogEvent();
             genericDialogEvent.Send();
             Result result = WixBA.ShowError(Brivonix.UI.Localisation.strings.CrashDetectedRestartRequired + "\n\n" + Brivonix.UI.Localisation.strings.CrashDetectedContactSupport+"\n\n"+e.ErrorCode+": "+e.ErrorMessage, 0);

@@ -13,6 +13,8 @@ using System.Diagnostics;
 using Brivonix.Delivery;
 using Brivonix.Analytics.Client;
 
+[assembly: BootstrapperApplication(typeof(Brivonix.Install.WixBA))]
+
 namespace Brivonix.Install
 {
 	public class WixBA : BootstrapperApplication
@@ -80,6 +82,10 @@ namespace Brivonix.Install
 							view_.Close();
 						}
 					}));
+				}
+				else
+				{
+					Plan(model_.Command.Action);
 				}
 			}
 			else
@@ -261,6 +267,11 @@ namespace Brivonix.Install
 		{
 			lock (locker_)
 			{
+				if (view_ == null)
+				{
+					MaybeClose();
+					return;
+				}
 				view_.ShowHelp();
 			}
 		}
@@ -362,6 +373,10 @@ namespace Brivonix.Install
 				else if (!alreadyInstalled)
 				{
 					Engine.Detect();
+				}
+				else
+				{
+					dispatcher_.BeginInvokeShutdown(DispatcherPriority.Normal);
 				}
 			}
 
