@@ -14,6 +14,16 @@ namespace Brivonix.Tests.Codecs
     {
         readonly string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
 
+        public AudioCodecTests()
+        {
+            // AudioHelpers loads these through ExeLocation from the install root, which the tests'
+            // registry names; the build leaves them above the output folder.
+            Brivonix.Tests.Delivery.TestRegistry.Ensure();
+            foreach (var lib in new[] { "libsndfile-1.dll", "libsamplerate-0.dll" })
+                if (!File.Exists(Path.Combine(Brivonix.Tests.Delivery.TestRegistry.Resources, lib)))
+                    File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", lib), Path.Combine(Brivonix.Tests.Delivery.TestRegistry.Resources, lib));
+        }
+
         public void Dispose() { Directory.Delete(dir, true); }
 
         string Put(string name, byte[] data)
@@ -94,7 +104,7 @@ namespace Brivonix.Tests.Codecs
         public void AudioCodecEncodesOggAndDecodeOggGivesItBack()
         {
             var codec = new AudioCodec();
-            Assert.NotNull(Brivonix.Delivery.Utils.ExeLocation("libsndfile-1.dll"));
+            Assert.Equal(Path.Combine(Brivonix.Tests.Delivery.TestRegistry.Resources, "libsndfile-1.dll"), Brivonix.Delivery.Utils.ExeLocation("libsndfile-1.dll"));
             Assert.Equal(At("a.ogg"), codec.Compress(Put("a.wav", Tone(22050, 2, 2.0)), At("a.ogg"), null));
             Assert.Equal("OggS", Encoding.ASCII.GetString(File.ReadAllBytes(At("a.ogg")), 0, 4));
             Assert.True(Entry.DecodeOgg(At("a.ogg"), At("b.wav")));
