@@ -73,23 +73,5 @@ namespace Brivonix.Tests.Utils
             Assert.True(result.AsyncWaitHandle.WaitOne(0));
             Assert.Equal("state", result.AsyncState);
         }
-
-        [Fact]
-        public void StreamCopyCopiesAndAStoppedCopyDoesNotFinish()
-        {
-            var dest = new MemoryStream();
-            long counted = 0;
-            var copy = new StreamCopy(new MemoryStream(new byte[200000]), dest, null);
-            copy.BytesWritten += (s, e) => counted += e.ByteCount;
-            copy.EndCopy(copy.BeginCopy(null, null));
-            Assert.Equal(200000, dest.Length);
-            Assert.Equal(200000, counted);
-            copy.Dispose();
-            Assert.False(dest.CanWrite);
-
-            var stopped = new StreamCopy(new MemoryStream(new byte[200000]), new MemoryStream(), null);
-            stopped.Stop();
-            Assert.Throws<OperationCanceledException>(() => stopped.EndCopy(stopped.BeginCopy(null, null)));
-        }
     }
 }

@@ -13,13 +13,11 @@ namespace Brivonix.Data
     public partial class GSRunner : Window
     {
         private readonly string appId_;
-        private readonly string[] args_;
         private bool staging_;
 
         public GSRunner(string appId, string[] args)
         {
             appId_ = appId;
-            args_ = args;
             InitializeComponent();
             Title = strings.GSRunnerTitle;
         }
