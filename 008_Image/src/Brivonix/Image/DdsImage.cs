@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Text;
 using BCnEncoder.Decoder;
 using BCnEncoder.Encoder;
@@ -80,7 +81,7 @@ namespace Brivonix.Image
 		{
 			switch (f)
 			{
-				case Fourcc.FourCC_DXT1: return CompressionFormat.Bc1;
+				case Fourcc.FourCC_DXT1: return CompressionFormat.Bc1WithAlpha;
 				case Fourcc.FourCC_DXT2:
 				case Fourcc.FourCC_DXT3: return CompressionFormat.Bc2;
 				case Fourcc.FourCC_DXT4:
@@ -165,6 +166,8 @@ namespace Brivonix.Image
 			DdsImage img = new DdsImage { Header = h };
 			foreach (Surface s in levels)
 			{
+				if (f == CompressionFormat.Bc1WithAlpha)
+					enc.OutputOptions.Format = Enumerable.Range(0, s.Width * s.Height).Any(p => s.Rgba[p * 4 + 3] < 255) ? f : CompressionFormat.Bc1;
 				byte[] data = f == CompressionFormat.Unknown ? (byte[])s.Rgba.Clone() : enc.EncodeToRawBytes(s.Rgba, s.Width, s.Height, PixelFormat.Rgba32)[0];
 				if (f == CompressionFormat.Unknown)
 					for (int p = 0; p < data.Length; p += 4)

@@ -38,6 +38,10 @@ namespace Brivonix.Image
 						return null;
 					Surface s = new Surface(w, h, null);
 					Buffer.BlockCopy(raster, 0, s.Rgba, 0, s.Rgba.Length);
+					for (int p = 0; p < s.Rgba.Length; p += 4)
+						if (s.Rgba[p + 3] > 0 && s.Rgba[p + 3] < 255)
+							for (int c = 0; c < 3; c++)
+								s.Rgba[p + c] = (byte)System.Math.Min(255, (s.Rgba[p + c] * 255 + s.Rgba[p + 3] / 2) / s.Rgba[p + 3]);
 					return new PlainImage(ext, s, 90);
 				}
 			ImageResult r = ImageResult.FromStream(input, StbImageSharp.ColorComponents.RedGreenBlueAlpha);
