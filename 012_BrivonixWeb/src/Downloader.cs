@@ -92,7 +92,7 @@ namespace Brivonix.Web
 
         public void SetCacheDir(string cacheDir, string dirStem = "")
         {
-            cacheDir_ = cacheDir;
+            cacheDir_ = Path.GetFullPath(cacheDir);
                     args_.LocalDir = Path.GetFullPath(Path.Combine(cacheDir, dirStem));
         }
 
@@ -218,7 +218,7 @@ namespace Brivonix.Web
                     Log.Add("Web: Paused " + args_.LocationInfo);
                 pauser_ = new TaskCompletionSource<bool>();
                 // wait until pauser completes before going ahead with Run().
-                return pauser_.Task.ContinueWith(Run).Unwrap();
+                return pauser_.Task.ContinueWith(d => { retry_ = false; return Run(d); }).Unwrap();
             }
             return Run((Task)null);
         }

@@ -277,10 +277,12 @@ namespace Brivonix.Torrent.Internal
 			new Thread(Run) { IsBackground = true, Name = "torrent " + Name }.Start();
 		}
 
+		/// <summary>Waits for the piece in flight, which is then not written.</summary>
 		public void Stop()
 		{
 			stopped_ = true;
 			go_.Set();
+			lock (busy_) { }
 		}
 
 		public void Pause(bool wait)
@@ -471,6 +473,8 @@ namespace Brivonix.Torrent.Internal
 					t.OnNetworkError(e.Message);
 				return false;
 			}
+			if (stopped_)
+				return false;
 			try
 			{
 				Directory.CreateDirectory(contentDir_);

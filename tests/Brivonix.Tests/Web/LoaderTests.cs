@@ -89,6 +89,9 @@ namespace Brivonix.Tests.Web
                 g.Resume();
                 Assert.Equal(HttpStatusCode.OK, t.Result.ResultCode);
                 Assert.False(g.IsPaused);
+                // fetched once, though paused before it started
+                Assert.Single(http.Requests("/c"));
+                Assert.Equal(7000, g.BytesRead);
             }
         }
 

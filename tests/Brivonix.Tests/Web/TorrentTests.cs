@@ -95,6 +95,25 @@ namespace Brivonix.Tests.Web
             }
         }
 
+        [Fact]
+        public void DeleteInMidTransferLeavesNoFileBehind()
+        {
+            var dir = NewDir();
+            var data = Bytes(3 * Piece);
+            var torrent = File.ReadAllBytes(Generate(Path.Combine(dir, "pub"), Path.Combine(dir, "pub"), data));
+            using (var http = new LoopbackHttp(r => r.Path.EndsWith(".torrent") ? Ok(torrent) : Ranged(r, data, "", 10)))
+            using (var t = new Brivonix.Web.Torrent(() => WebRequest.Create(http.Url + "t/f.bin.torrent"), Path.Combine(dir, "cache"), "x"))
+            {
+                var file = Path.Combine(dir, "cache", "x", "f.bin");
+                t.HttpUrl = new Uri(http.Url + "seed/");
+                t.Run();
+                Assert.True(SpinWait.SpinUntil(() => File.Exists(file), 10000));
+                t.Delete();
+                Thread.Sleep(1500);
+                Assert.False(File.Exists(file));
+            }
+        }
+
         class Lines : ILogger
         {
             public readonly ManualResetEventSlim Seeding = new ManualResetEventSlim();
