@@ -248,9 +248,9 @@ namespace Brivonix.Codecs
 
 
 							// reitieriate through chunks and check contents
-							var extraChunkKeys = opusObj.Extras.Keys.OrderBy(k => k.offset).ToList();
-
 							var offsetSortedChunks = wavData.ListChunks();
+
+							var extraChunkKeys = opusObj.Extras.Keys.OrderBy(k => Array.FindIndex(offsetSortedChunks, c => c.name == k.name)).ToList();
 
 							int jO = 0, jI = 0;
 

@@ -87,6 +87,26 @@ namespace Brivonix.Tests.Codecs
         }
 
         [Fact]
+        public void AChunkBeforeTheDataComesBackUnchanged()
+        {
+            var wav = Convert(Tone(8000, 1, 2.0), "IMA ADPCM", "wav").ToList();
+            // fmt, LIST, fact, data, as many tools write LIST INFO
+            wav.InsertRange(20 + BitConverter.ToInt32(wav.ToArray(), 16), Encoding.ASCII.GetBytes("LIST\x08\0\0\0INFOabcd"));
+            var src = wav.ToArray();
+            BitConverter.GetBytes(src.Length - 8).CopyTo(src, 4);
+            var codec = new IMAAdpcmCodec();
+            Assert.NotNull(codec.Compress(Put("a.wav", src), At("a.opus"), null));
+            var back = File.ReadAllBytes(codec.Decompress(At("a.opus"), At("b.wav")));
+            WavData a = WavData.Create(src), b = WavData.Create(back);
+            Assert.Equal(17, b.AudioType);
+            // the LIST that stood before the data now follows it
+            Assert.Equal(new[] { "fact", "data", "LIST" }, b.ListChunks().Select(c => c.name));
+            foreach (var name in new[] { "fact", "LIST" })
+                Assert.Equal(a.ExtractChunk(src, a.ListChunks().Single(c => c.name == name)), b.ExtractChunk(back, b.ListChunks().Single(c => c.name == name)));
+            Assert.Equal(a.Duration, b.Duration, 2);
+        }
+
+        [Fact]
         public void AnalyseEstimatesTheOpusSize()
         {
             var tone = Tone(16000, 1, 2.0);
