@@ -859,6 +859,7 @@ namespace Brivonix.Install
                     {
                         WixBA.Message(errorMessage);
                     }
+                    m_.Result = unchecked((int)0x80070643); // ERROR_INSTALL_FAILURE
                     this.State = InstallationState.Failed;
                 }
                 else
@@ -874,6 +875,7 @@ namespace Brivonix.Install
                             {
                                 WixBA.Message(win32Exception.Message);
                             }
+                            m_.Result = (int)ERROR_INSTALL_PLATFORM_UNSUPPORTED;
                             this.State = InstallationState.Failed;
                             platformUnsupported = true;
                         }
