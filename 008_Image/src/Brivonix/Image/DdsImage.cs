@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using System.Text;
 using BCnEncoder.Decoder;
 using BCnEncoder.Encoder;
@@ -167,7 +166,7 @@ namespace Brivonix.Image
 			foreach (Surface s in levels)
 			{
 				if (f == CompressionFormat.Bc1WithAlpha)
-					enc.OutputOptions.Format = Enumerable.Range(0, s.Width * s.Height).Any(p => s.Rgba[p * 4 + 3] < 255) ? f : CompressionFormat.Bc1;
+					enc.OutputOptions.Format = s.HasAlpha() ? f : CompressionFormat.Bc1;
 				byte[] data = f == CompressionFormat.Unknown ? (byte[])s.Rgba.Clone() : enc.EncodeToRawBytes(s.Rgba, s.Width, s.Height, PixelFormat.Rgba32)[0];
 				if (f == CompressionFormat.Unknown)
 					for (int p = 0; p < data.Length; p += 4)
