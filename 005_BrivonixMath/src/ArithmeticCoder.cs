@@ -29,14 +29,13 @@ namespace Brivonix.Math
             }
 
             // Scales totals down so they stay at or below 2^30. Example: a total of 3*2^30 gives
-            // factor 3, so each probability is divided by 3. If the total is 0, factor is 0 and
-            // does not return early, which leads to a division by zero below. The uint sum can
-            // also wrap if the inputs are large.
+            // factor 3, so each probability is divided by 3. A total of 0 gives factor 0 and the
+            // probabilities come back as they are. The uint sum can wrap if the inputs are large.
             double divideBy = 1 << 30;
 
             uint factor = (uint)(System.Math.Ceiling(((double)total) / (double)divideBy));
 
-            if (factor==1) return probs;
+            if (factor<=1) return probs;
 
             uint[] scaledProbabilities = new uint[probs.Length];
             for (int i = 0; i < scaledProbabilities.Length; ++i)

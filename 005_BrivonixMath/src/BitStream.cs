@@ -29,8 +29,9 @@ namespace Brivonix.Math
             var numIntsToInit = fullBlocks;
             // Rounds up so a trailing group of 1 to 3 bytes gets its own word. lastBit_ then
             // points just past those bytes. Example: 5 bytes gives 2 words, and lastBit_ is 23.
+            // One spare word is kept for the next bit written.
             if (fullBlocks * 4 != initialData.Length) fullBlocks++;
-            bits_ = new UInt32[fullBlocks];
+            bits_ = new UInt32[fullBlocks + 1];
             lastByte_ = fullBlocks - 1;
             var remainingBytes = initialData.Length % 4;
             lastBit_ = 31 - remainingBytes * 8;
@@ -185,13 +186,13 @@ namespace Brivonix.Math
 
             // Just set immediately is a hack, may not always wokr.
             var mask = (UInt32)(1 << front % 32);
-            if ((mask & bits_[(index / 32) + firstByteOffset + firstByte_]) > 0)
+            if ((mask & bits_[firstByteOffset + firstByte_]) > 0)
             {
-                bits_[(index / 32) + firstByteOffset + firstByte_] &= ~mask;
+                bits_[firstByteOffset + firstByte_] &= ~mask;
             }
             else
             {
-                bits_[(index / 32) + firstByteOffset + firstByte_] |= mask;
+                bits_[firstByteOffset + firstByte_] |= mask;
             }
         }
 

@@ -51,9 +51,10 @@ namespace Brivonix.Math
             else
             {
 
-                // Two corners that share X and Y give a vertical plane, so the normal has no Z
+                // A vertical plane (for one, two corners that share X and Y) has a normal with no Z
                 // component. Swapping Y and Z moves the plane out of that case before projecting.
-                if ((point_1[0] == point_2[0] && point_1[1] == point_2[1]) ||
+                if (H.Normal[2] == 0f ||
+                  (point_1[0] == point_2[0] && point_1[1] == point_2[1]) ||
                   (point_1[0] == point_3[0] && point_1[1] == point_3[1]) ||
                    (point_2[0] == point_3[0] && point_2[1] == point_3[1]))
                 {
@@ -150,8 +151,9 @@ namespace Brivonix.Math
 
         /// <summary>
         /// Builds the 2x2 system t*dir1 - s*dir2 = p2 - p1 in the top-left of an identity 4x4. This
-        /// makes the solver's first unknown the parameter along dir1. The rows hold the X and Y
-        /// parts as written. Parallel directions leave the block singular.
+        /// makes the solver's first unknown the parameter along dir1. mt is indexed [column, row],
+        /// as MatrixImmutable(float[,]) reads it, so mt[0, *] is the dir1 column and mt[1, *] the
+        /// -dir2 column. Parallel directions leave the block singular.
         /// </summary>
         static float[,] Define_Matrix_To_Solve(Vector4f v_dir1, Vector4f v_dir2)
         {

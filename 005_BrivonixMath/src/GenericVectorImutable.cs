@@ -31,7 +31,7 @@ namespace Brivonix.Math
             int val = 0;
             for (int i = 0; i < data.Length; ++i)
             {
-                val ^= data[i].GetHashCode();
+                val ^= data[i]?.GetHashCode() ?? 0;
             }
 
             return val;

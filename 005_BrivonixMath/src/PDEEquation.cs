@@ -252,8 +252,8 @@ namespace Brivonix.Math
         }
 
         /// <summary>
-        /// Writes a global scale of 255/(max-min) over all coefficients, where null slots count as
-        /// 0. Then it writes a byte count of non-null slots, and for each one its slot index byte
+        /// Writes a global scale of 255/(max-min) (1 when all are equal) over all coefficients,
+        /// where null slots count as 0. Then it writes a byte count of non-null slots, and for each one its slot index byte
         /// followed by four Fixed16 values.
         /// </summary>
         public void WriteBinary(Stream dataOut)
@@ -271,7 +271,7 @@ namespace Brivonix.Math
             }
             // Write out scale factor to apply to coeffs for storage
             float range = max - min;
-            float scale = 255f / range;
+            float scale = range == 0f ? 1f : 255f / range;
 
             byte[] bytes = BitConverter.GetBytes(scale);
             dataOut.Write(bytes, 0, bytes.Length);

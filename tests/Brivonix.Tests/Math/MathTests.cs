@@ -50,6 +50,16 @@ namespace Brivonix.Tests.Math
             Assert.Equal(-123456789, back.GetInt(32, true));
             Assert.Equal(int.MaxValue, back.GetInt(31, false));
             Assert.Single(new BitStream(new byte[3]).GetStreamAsBytes().Skip(2));
+            var whole = new BitStream(new byte[] { 1, 2, 3, 4, 5, 6, 7, 8 });
+            whole.Add(1, 1);
+            whole.Not(33);
+            Assert.Equal(new byte[] { 1, 2, 3, 4, 0x45, 6, 7, 8, 0x80 }, whole.GetStreamAsBytes());
+        }
+
+        [Fact]
+        public void ScalingAnEmptyTableKeepsItsZeros()
+        {
+            Assert.Equal(new uint[2], ArithmeticCoder.ScaleSymbolProbabilities(new uint[2]));
         }
 
         static MatrixImmutable Matrix(params float[][] rows)
@@ -104,6 +114,14 @@ namespace Brivonix.Tests.Math
             var q = FermatPoint.Compute_Fermat_Point(new Vector4f(-2, 0, 0, 0), new Vector4f(-2, 1, 0, 0), new Vector4f(-2, 0.5f, h, 0));
             Assert.Equal(0.5f, q[1], 4);
             Assert.Equal(h / 3, q[2], 4);
+            // Scalene, and in the vertical plane x = y: the corners are seen 120 degrees apart.
+            foreach (var t in new[] { new[] { a, new Vector4f(4, 0, 0, 0), new Vector4f(1, 3, 0, 0) }, new[] { a, new Vector4f(2, 2, 0, 0), new Vector4f(1, 1, 2, 0) } })
+            {
+                var f = FermatPoint.Compute_Fermat_Point(t[0], t[1], t[2]);
+                var d = t.Select(v => { var x = v - f; x.Normalize(); return x; }).ToArray();
+                for (int i = 0; i < 3; i++)
+                    Assert.Equal(-0.5f, d[i].DotProduct(d[(i + 1) % 3]), 3);
+            }
         }
 
         static float[] Signal(float[] angles)
