@@ -7,7 +7,10 @@ namespace Brivonix.Utils {
     public class FileSystem {
         public FileSystem(string dir) {
             topDir_ = dir;
-            string drive = Path.GetPathRoot(dir);
+            // The root of the full path, so a relative dir has one, ending in a separator as a
+            // share's root must (\\server\share\ is taken, \\server\share is not).
+            string drive = Path.GetPathRoot(Path.GetFullPath(dir));
+            if (!drive.EndsWith(Path.DirectorySeparatorChar.ToString())) drive += Path.DirectorySeparatorChar;
             UInt32 sectorsPerCluster = 0;
             UInt32 bytesPerSector = 0;
             UInt32 numberOfFreeClusters = 0;
@@ -21,12 +24,12 @@ namespace Brivonix.Utils {
         }
         public long FileSpace(FileInfo f) {
             long length = f.Length;
-            // Compressed files are measured by their on-disk size rather than their logical
-            // length.
+            // Compressed and sparse files are measured by their on-disk size rather than their
+            // logical length.
             if (f.Attributes.HasFlag(FileAttributes.Compressed))
                 length = (long)GetCompressedFileSize(f.FullName);
             else if (f.Attributes.HasFlag(FileAttributes.SparseFile))
-                length = GetFileSize(f.FullName);
+                length = (long)GetCompressedFileSize(f.FullName);
             // Rounds up to whole clusters, e.g. 5000 bytes with 4096-byte clusters gives 8192; a
             // zero-length file gives 0.
             return ((length + clusterSize_ - 1) / clusterSize_) * clusterSize_;

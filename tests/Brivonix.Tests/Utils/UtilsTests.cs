@@ -23,6 +23,7 @@ namespace Brivonix.Tests.Utils
                 var fs = new FileSystem(dir.FullName);
                 long cluster = fs.FileSpace(new FileInfo(Path.Combine(dir.FullName, "sub", "b")));
                 Assert.True(cluster >= 512 && cluster % 512 == 0);
+                Assert.Equal(cluster, new FileSystem("relative").FileSpace(new FileInfo(Path.Combine(dir.FullName, "sub", "b"))));
                 Assert.Equal(((5000 + cluster - 1) / cluster) * cluster + cluster, fs.DirSpace("."));
                 Assert.Equal(3, fs.GetFileInfos().Count());
             }
