@@ -141,7 +141,8 @@ namespace Brivonix.Service
             var srvrFactory = new ChannelFactory<IDataDelivery>(binding, ep);
             srvrFactory.Open();
             var client = srvrFactory.CreateChannel();
-            client.ProcessApp(appName);
+            try { client.ProcessApp(appName); }
+            catch { srvrFactory.Abort(); throw; }
             srvrFactory.Close();
         }
 
@@ -242,7 +243,8 @@ namespace Brivonix.Service
 			IDelayedResult handler = srvrFactory.CreateChannel();
 
 			// Fire and forget, pipes aren't re-entrant but the operation is one-way so it shouldn't matter.
-			handler.Post(token, value);
+			try { handler.Post(token, value); }
+			catch { srvrFactory.Abort(); throw; }
 			srvrFactory.Close();
 		}
     }
