@@ -42,6 +42,7 @@ namespace Brivonix.Audio
 			sbyte* aName = (sbyte*)intPtr.ToPointer();
 
 			Add_Chunk(info_, aName, size, fileOffset);
+			System.Runtime.InteropServices.Marshal.FreeHGlobal(intPtr);
 		}
 
 		public unsafe void RemoveChunk(ChunkInfo chunk)
@@ -50,6 +51,7 @@ namespace Brivonix.Audio
 			sbyte* aName = (sbyte*)intPtr.ToPointer();
 
 			Remove_Chunk(info_, aName, chunk.size, chunk.offset);
+			System.Runtime.InteropServices.Marshal.FreeHGlobal(intPtr);
 		}
 
 		public unsafe void Validate()
