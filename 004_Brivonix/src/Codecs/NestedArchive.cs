@@ -53,8 +53,8 @@ namespace Brivonix.Codecs
       // Open an archive.
       public IArchive Open(String archName)
       {
-         // The file stream opened here is handed to the archive; nothing in this method closes it.
-         return new NestedArchive(File.OpenRead(archName), archName, this);
+         // The file stream opened here is handed to the archive, which closes it with itself.
+         return new NestedArchive(File.OpenRead(archName), archName, this, true);
       }
 
       // Open a stream archive.
@@ -97,10 +97,16 @@ namespace Brivonix.Codecs
 
       private IArchive baseArchive_;
 
+      // Streams the archive opened itself, closed with it.
+      private Stream archStream_;
+      private Stream codecStream_;
+
       // Constructor.
-      internal NestedArchive(Stream archStream, String archName, NestedArchiveCodec owner)
+      internal NestedArchive(Stream archStream, String archName, NestedArchiveCodec owner, bool ownsStream = false)
       {
          Name = archName;
+         if (ownsStream)
+            archStream_ = archStream;
          String tempDir = owner.Owner.TempPath(archName);
          // The intermediate file sits in the per-archive temp path, named after the archive plus
          // the base archiver's extension, e.g. "data.zip" for "data.enc".
@@ -114,6 +120,8 @@ namespace Brivonix.Codecs
             // Streaming path: this is tried first, and either call may throw
             // NotImplementedException to select a file-based fallback below.
             codecStream = owner.GetCodecStream(archStream);
+            if (ownsStream)
+               codecStream_ = codecStream;
             baseArchive_ = owner.BaseArchiver.OpenStream(codecStream, archName);
          }
          catch(NotImplementedException)
@@ -121,9 +129,8 @@ namespace Brivonix.Codecs
             // Work out which methods are supported and try those.
             IStreamCodec isc = owner.Codec as IStreamCodec;
             FileStream fs = archStream as FileStream;
-            // The temp directory is only needed by the two fallbacks that write files without a
-            // codec stream already open.
-            if (fs != null || isc != null)
+            // Each fallback writes the intermediate file into the temp directory.
+            if (fs != null || isc != null || codecStream != null)
             {
                if (!Directory.Exists(tempDir))
                   Directory.CreateDirectory(tempDir);
@@ -132,8 +139,6 @@ namespace Brivonix.Codecs
             // spooled to the intermediate file and opened from there.
             if (codecStream != null)
             {
-               // File.Create needs the temp directory, which is not created on this branch when
-               // neither a FileStream nor a stream codec is present.
                using (Stream fileStream = File.Create(interFile_))
                   codecStream.CopyTo(fileStream);
                baseArchive_ = owner.BaseArchiver.Open(interFile_);
@@ -162,9 +167,8 @@ namespace Brivonix.Codecs
 
       ~NestedArchive()
       {
-         // Close calls Dispose(true) and releases the base archive from the finalizer thread as
-         // well; the following Dispose(false) does nothing.
-         Close();
+         // Dispose(false) leaves the managed base archive and streams alone, as they may already
+         // be finalized.
          Dispose(false);
       }
 
@@ -201,6 +205,10 @@ namespace Brivonix.Codecs
          {
             if (baseArchive_ != null)
                baseArchive_.Close();   // Free this first as it may have moved files around.
+            if (codecStream_ != null)
+               codecStream_.Close();
+            if (archStream_ != null)
+               archStream_.Close();
             try
             {
                // File.Delete does not throw for a missing file, so an archive that never produced

@@ -87,6 +87,9 @@ namespace Brivonix.Tests.Codecs
                 Assert.EndsWith("data.zip", inter);
                 archive.Close();
                 Assert.False(File.Exists(inter));
+                File.Open(Path.Combine(root, "data.gzz"), FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
+                using (var fromMemory = codec.OpenStream(new MemoryStream(File.ReadAllBytes(Path.Combine(root, "data.gzz"))), "mem.gzz"))
+                    Assert.Equal(2, fromMemory.List().Count());
             }
             finally
             {
