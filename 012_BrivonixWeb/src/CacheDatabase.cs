@@ -118,7 +118,7 @@ namespace Brivonix.Web
 
         /// <summary>
         /// Deletes the least recently accessed files one at a time until the directory fits
-        /// maxSize_; returns whether the last deletion matched an entry.
+        /// maxSize_; returns whether any deletion matched an entry.
         /// </summary>
         private bool CheckSpaceAux()
         {
@@ -148,9 +148,9 @@ namespace Brivonix.Web
                                 string loc = fullpath.Replace(CacheLocation + Path.DirectorySeparatorChar, ""); 
                                 foreach (var item in this.CachedItems)
                                 {
-                                    changed = item.Value.RemoveLocalFile(loc);
-                                    if (changed)
+                                    if (item.Value.RemoveLocalFile(loc))
                                     {
+                                        changed = true;
                                         if(item.Value.Any())
                                             break;
 

@@ -78,11 +78,10 @@ namespace Brivonix.Web
 
         private void CollectBytes(object sender, DataCountEventArgs e)
         {
-            BytesRead += e.ByteCount;
-            var ts = DateTime.Now;
-
             lock (SyncRoot)
             {
+                BytesRead += e.ByteCount;
+                var ts = DateTime.Now;
                 info_.Enqueue(new DataPoint { byteCount = e.ByteCount, start = lastData_, end = ts });
 
                 // Trim old data.
@@ -91,9 +90,9 @@ namespace Brivonix.Web
                 {
                     info_.Dequeue();
                 }
-            }
 
-            lastData_ = ts;
+                lastData_ = ts;
+            }
         }
 
         private double CalculateDataRate()
@@ -115,6 +114,7 @@ namespace Brivonix.Web
                 if (!info_.Any())
                 {
                     info_.TrimExcess();
+                    return 0;
                 }
 
                 double count = 0;

@@ -264,7 +264,10 @@ namespace Brivonix.Web
 
         internal static void OnProxyAuthError(AuthErrorArgs e)
         {
-            foreach (var d in handlers_)
+            IDownloadErrorHandler[] list;
+            lock (handlers_)
+                list = handlers_.ToArray();
+            foreach (var d in list)
             {
                 try
                 {
@@ -277,7 +280,10 @@ namespace Brivonix.Web
 
         internal static void OnAuthError(AuthErrorArgs e)
         {
-            foreach (var d in handlers_)
+            IDownloadErrorHandler[] list;
+            lock (handlers_)
+                list = handlers_.ToArray();
+            foreach (var d in list)
             {
                 try
                 {
@@ -289,12 +295,14 @@ namespace Brivonix.Web
 
         public static void Register(IDownloadErrorHandler e)
         {
-            handlers_.Add(e);
+            lock (handlers_)
+                handlers_.Add(e);
         }
 
         public static void Unregister(IDownloadErrorHandler e)
         {
-            handlers_.Remove(e);
+            lock (handlers_)
+                handlers_.Remove(e);
         }
     }
 }

@@ -269,7 +269,7 @@ namespace Brivonix.Web
 
 			if (this.tcs_ != null)
 			{
-				this.tcs_.SetException(e.Error);
+				this.tcs_.TrySetException(e.Error);
 				this.tcs_ = null;
 
 				return;
@@ -277,7 +277,7 @@ namespace Brivonix.Web
 
 			if (this.singleTask_ != null)
 			{
-				this.singleTask_.SetException(e.Error);
+				this.singleTask_.TrySetException(e.Error);
 				this.singleTask_ = null;
 
 				return;
@@ -572,7 +572,10 @@ namespace Brivonix.Web
 				// Lock
 				lock (lock_)
 				{
-					torrent_.Dispose();
+					if (torrent_ != null)
+					{
+						torrent_.Dispose();
+					}
 
 					torrent_ = null;
 				}

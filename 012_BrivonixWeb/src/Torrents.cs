@@ -53,7 +53,7 @@ namespace Brivonix.Web
             {
                 // The directory relative to baseDir, with a leading separator stripped; empty when
                 // the torrent sits directly in baseDir.
-                string relativeCollectionDir = Path.GetDirectoryName(Path.GetFullPath(torrentFile)).Replace(baseDir, "");
+                string relativeCollectionDir = Path.GetDirectoryName(Path.GetFullPath(torrentFile)).Replace(Path.GetFullPath(baseDir), "");
                 if (!string.IsNullOrEmpty(relativeCollectionDir)) {
                     if (relativeCollectionDir[0] == Path.DirectorySeparatorChar) {
                         relativeCollectionDir = relativeCollectionDir.Remove(0, 1);

@@ -113,6 +113,8 @@ namespace Brivonix.Web
 
         public void Dispose()
         {
+            DownloaderManager.AllowSeedingChanged -= ConfigureSeeding;
+            manager_.Dispose();
         }
     }
 }

@@ -92,6 +92,10 @@ namespace Brivonix.Tests.Web
                 // fetched once, though paused before it started
                 Assert.Single(http.Requests("/c"));
                 Assert.Equal(7000, g.BytesRead);
+
+                // Once the last progress is over 30 seconds old, the rate is 0.
+                Thread.Sleep(30500);
+                Assert.Equal(0, g.DataRate);
             }
         }
 
