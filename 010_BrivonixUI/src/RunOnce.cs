@@ -146,12 +146,15 @@ namespace Brivonix.UI
             new FrameworkPropertyMetadata((object)null, OnTextChanged));
 
         /// <summary>
-        /// Hooks the handlers every time the attached value changes, so changing the hint more than
-        /// once subscribes the handlers again.
+        /// Hooks the handlers when the attached value changes, unhooking them first so a control
+        /// changed more than once has each handler once.
         /// </summary>
         static void OnTextChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
             var control = (Control)d;
+            control.Loaded     -= AddHint;
+            control.LostFocus -= AddHint;
+            control.GotFocus   -= RemoveHint;
             control.Loaded     += AddHint;
             control.LostFocus += AddHint;
             control.GotFocus   += RemoveHint;
@@ -176,11 +179,10 @@ namespace Brivonix.UI
             var hints        = adornerLayer.GetAdorners(uiEle);
             if (hints == null)
                 return;
-            // Removes only the first hint adorner found; any others stay on the layer.
+            // Removes every hint adorner, so none is left over the typed text.
             foreach (var h in hints)
                 if (h is TextHintAdorner) {
                     adornerLayer.Remove(h);
-                    return;
                 }
         }
         
