@@ -86,9 +86,20 @@ namespace Brivonix.Install
                             {
                                 // Runs on the UI thread because u_banner belongs to the window;
                                 // the decoder reads the MemoryStream filled on the worker thread.
-                                BitmapDecoder decoder = BitmapDecoder.Create(buff,
-                                    BitmapCreateOptions.None, BitmapCacheOption.Default);
-                                u_banner.Source = decoder.Frames[0];
+                                // Content that is no image moves on to the next location.
+                                try
+                                {
+                                    BitmapDecoder decoder = BitmapDecoder.Create(buff,
+                                        BitmapCreateOptions.None, BitmapCacheOption.Default);
+                                    u_banner.Source = decoder.Frames[0];
+                                }
+                                catch (Exception)
+                                {
+                                    if (locIter.MoveNext())
+                                    {
+                                        TryBitmap(locIter);
+                                    }
+                                }
                             }));
                     }
                 }

@@ -1026,8 +1026,8 @@ namespace Brivonix.Install
         {
             try
             {
-                RegistryKey baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Default);
-                RegistryKey subKey = baseKey.OpenSubKey(@"SOFTWARE\Classes\Installer\" + key);
+                using RegistryKey baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Default);
+                using RegistryKey subKey = baseKey.OpenSubKey(@"SOFTWARE\Classes\Installer\" + key);
                 if (subKey!=null)
                 {
                     object regObject = subKey.GetValue(valueName);
@@ -1123,14 +1123,14 @@ namespace Brivonix.Install
         {
             string escapedName = (serviceName ?? string.Empty).Replace("\\", "\\\\").Replace("'", "\\'");
             string query = string.Format("SELECT * FROM Win32_Service WHERE Name = '{0}'", escapedName);
-            ManagementObjectSearcher searcher = new ManagementObjectSearcher(query);
+            using ManagementObjectSearcher searcher = new ManagementObjectSearcher(query);
             if (searcher == null)
             {
                 return "<null>";
             }
             try
             {
-                ManagementObjectCollection queryCollection = searcher.Get();
+                using ManagementObjectCollection queryCollection = searcher.Get();
                 foreach (ManagementObject m in queryCollection)
                 {
                     string startMode = m.GetPropertyValue("StartMode").ToString();

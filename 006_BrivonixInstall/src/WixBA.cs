@@ -285,10 +285,10 @@ namespace Brivonix.Install
 		{
 			try
 			{
-				RegistryKey bk = RegistryKey.OpenBaseKey(
+				using RegistryKey bk = RegistryKey.OpenBaseKey(
 					RegistryHive.LocalMachine, RegistryView.Default);
 				string rk = @"Software\Brivonix\" + model_.GameShortName;
-				RegistryKey gameKey = bk.OpenSubKey(rk);
+				using RegistryKey gameKey = bk.OpenSubKey(rk);
 				if (gameKey != null)
 				{
 					object v = gameKey.GetValue(keyName);
@@ -299,9 +299,9 @@ namespace Brivonix.Install
 				}
 				else
 				{
-					RegistryKey bk64 = RegistryKey.OpenBaseKey(
+					using RegistryKey bk64 = RegistryKey.OpenBaseKey(
 						RegistryHive.LocalMachine, RegistryView.Registry64);
-					var gameKey64 = bk64.OpenSubKey(rk);
+					using var gameKey64 = bk64.OpenSubKey(rk);
 					if (gameKey64 != null)
 					{
 						object v = gameKey64.GetValue(keyName);
