@@ -79,7 +79,7 @@ namespace Brivonix.Codecs
 
 		public override void Analyse(Brivonix.Data.FileDescription desc)
 		{
-			using (var src = new System.IO.FileStream(desc.FullPath, System.IO.FileMode.Open))
+			using (var src = new System.IO.FileStream(desc.FullPath, System.IO.FileMode.Open, System.IO.FileAccess.Read))
 			{
 				var buffer = new byte[src.Length];
                 src.Read(buffer, 0, buffer.Length);
@@ -112,7 +112,7 @@ namespace Brivonix.Codecs
 			{
 				string ext = this.DecompressExtension;
 
-				using (var file = new FileStream(srcFile, FileMode.Open))
+				using (var file = new FileStream(srcFile, FileMode.Open, FileAccess.Read))
 				{
 					if (file.Length < 1024)
 					{
@@ -148,7 +148,7 @@ namespace Brivonix.Codecs
 
 		public override string Decompress(string srcFile, string outputFilename)
 		{
-			using (var file = new FileStream(srcFile, FileMode.Open))
+			using (var file = new FileStream(srcFile, FileMode.Open, FileAccess.Read))
 			{
 				var audioData = new byte[file.Length];
 				file.Read(audioData, 0, audioData.Length);

@@ -84,7 +84,7 @@ namespace Brivonix.Codecs
 		{
 			byte[] data = null;
 
-			using (var file = new FileStream(filename, FileMode.Open))
+			using (var file = new FileStream(filename, FileMode.Open, FileAccess.Read))
 			{
 				data = new byte[file.Length];
 				file.Read(data, 0, data.Length);
@@ -282,7 +282,7 @@ namespace Brivonix.Codecs
 				pcmWav = WavData.Create(pcmData);
 			}
 
-			if ((pcmWav != null && pcmWav.BitsPerSample != 16) || (audioInfo != null && audioInfo.BitsPerSample != 16))
+			if (pcmWav != null && pcmWav.BitsPerSample != 16)
 			{
 				Log.Add("FAILED : BitsPerSample " + pcmWav.BitsPerSample + " not supported");
 				return null;
@@ -310,7 +310,7 @@ namespace Brivonix.Codecs
 			opusObj.Duration = pcmWav.Duration;
 			opusObj.BitsPerSample = pcmWav.BitsPerSample;
 			opusObj.Bitrate = bitRate;
-			opusObj.CompressionType = compressionType + "\0";
+			opusObj.CompressionType = compressionType;
 			opusObj.Extras = new Dictionary<ChunkInfo, byte[]>();
 			opusObj.SourceAudioFormat = (srcWav ?? pcmWav).AudioType;
 
@@ -319,7 +319,7 @@ namespace Brivonix.Codecs
 			{
 				byte[] chunkData = null;
 				if (chunk.name != "data")
-					chunkData = srcWav.ExtractChunk(srcFileData, chunk);
+					chunkData = (srcWav ?? pcmWav).ExtractChunk(srcWav != null ? srcFileData : pcmData, chunk);
 
 				opusObj.Extras.Add(chunk, chunkData);
 			}
@@ -373,13 +373,13 @@ namespace Brivonix.Codecs
 				var writer = new BinaryWriter(stream);
 
 				writer.Write("OPUS".ToCharArray());
-				writer.Write(dataVersion_);
+				writer.Write(LatestDataVersion);
 				writer.Write((short)Channels);
 				writer.Write(SampleRate);
 				writer.Write((float)Duration);
 				writer.Write((short)BitsPerSample);
 				writer.Write(Bitrate);
-				writer.Write(CompressionType.ToCharArray());
+				writer.Write((CompressionType + "\0").ToCharArray());
 
 				if (Extras != null)
 				{

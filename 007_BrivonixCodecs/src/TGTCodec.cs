@@ -112,7 +112,6 @@ namespace Brivonix.Codecs
       {
         chromaQuality = 90;
       }
-      removeMips = 0;
       string upperMipsFilename = null;
       string lowerMipsFilename = null;
       try
@@ -412,7 +411,7 @@ namespace Brivonix.Codecs
         header.MipMapCount--;
         // The header is shrunk once per removed level, so it describes the first level that is
         // left.
-        header.PitchOrLinearSize /= 2;
+        header.PitchOrLinearSize /= 4;
       }
       BinaryWriter lowerMipsStream = new BinaryWriter(lowerMips);
       header.WriteHeader(lowerMipsStream);

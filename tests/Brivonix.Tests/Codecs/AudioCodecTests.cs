@@ -48,9 +48,12 @@ namespace Brivonix.Tests.Codecs
         {
             var tone = Tone(rate, channels, 2.0);
             var codec = new OpusCodec();
-            Assert.Equal(At("a.opus"), codec.Compress(Put("a.wav", tone), At("a.opus"), null));
+            // each source held open by another reader, which only reading must not disturb
+            using (File.OpenRead(Put("a.wav", tone)))
+                Assert.Equal(At("a.opus"), codec.Compress(At("a.wav"), At("a.opus"), null));
             Assert.InRange(new FileInfo(At("a.opus")).Length, 1000, tone.Length / 8);
-            Assert.Equal(At("b.wav"), codec.Decompress(At("a.opus"), At("b.wav")));
+            using (File.OpenRead(At("a.opus")))
+                Assert.Equal(At("b.wav"), codec.Decompress(At("a.opus"), At("b.wav")));
 
             var back = File.ReadAllBytes(At("b.wav"));
             var wav = WavData.Create(back);
@@ -69,6 +72,7 @@ namespace Brivonix.Tests.Codecs
 
         [Theory]
         [InlineData(typeof(FLACCodec), "16 bit PCM", "flac", 0)]
+        [InlineData(typeof(FLACCodec), "24 bit PCM", "flac", 0)] // converted to 16 bits first
         [InlineData(typeof(IMAAdpcmCodec), "IMA ADPCM", "wav", 17)]
         [InlineData(typeof(mLawCodec), "U-Law", "wav", 7)]
         [InlineData(typeof(OpusCodec), "Microsoft ADPCM", "wav", 2)]
@@ -114,10 +118,38 @@ namespace Brivonix.Tests.Codecs
             {
                 var desc = FileDescription.CreateFromFile(file);
                 var codec = new FLACCodec();
-                codec.Analyse(desc);
+                using (File.OpenRead(file)) // held open by another reader
+                    codec.Analyse(desc);
                 Assert.Equal(60000 * 2 / 8, desc.CompressedSize);
                 Assert.Same(codec, desc.Codec);
             }
+        }
+
+        [Fact]
+        public void AnOldOpusFileLoadedAndSavedAgainDecodesTheSame()
+        {
+            var codec = new OpusCodec();
+            codec.Compress(Put("a.wav", Tone(8000, 1, 2.0)), At("a.opus"), null);
+            // version 1: the header up to the compression type "audio" and its terminator (30 bytes), then the Opus data
+            byte[] v1;
+            using (var reader = new BinaryReader(File.OpenRead(At("a.opus"))))
+            {
+                var head = reader.ReadBytes(30);
+                for (int n = reader.ReadInt32(); n > 0; n--)
+                {
+                    reader.ReadString();
+                    reader.ReadInt32();
+                    reader.ReadBytes(reader.ReadInt32());
+                }
+                reader.ReadInt32();
+                head[4] = 1;
+                v1 = head.Concat(reader.ReadBytes((int)reader.BaseStream.Length)).ToArray();
+            }
+            var type = typeof(OpusCodec).Assembly.GetType("Brivonix.Codecs.OpusObject");
+            var loaded = type.GetMethod("Load", new[] { typeof(string) }).Invoke(null, new object[] { Put("v1.opus", v1) });
+            using (var saved = File.Create(At("saved.opus")))
+                type.GetMethod("Save").Invoke(loaded, new object[] { saved });
+            Assert.Equal(File.ReadAllBytes(codec.Decompress(At("v1.opus"), At("v1.wav"))), File.ReadAllBytes(codec.Decompress(At("saved.opus"), At("saved.wav"))));
         }
 
         [Fact]
