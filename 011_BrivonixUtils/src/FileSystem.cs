@@ -26,9 +26,8 @@ namespace Brivonix.Utils {
             long length = f.Length;
             // Compressed and sparse files are measured by their on-disk size rather than their
             // logical length.
-            if (f.Attributes.HasFlag(FileAttributes.Compressed))
-                length = (long)GetCompressedFileSize(f.FullName);
-            else if (f.Attributes.HasFlag(FileAttributes.SparseFile))
+            if (f.Attributes.HasFlag(FileAttributes.Compressed) ||
+                f.Attributes.HasFlag(FileAttributes.SparseFile))
                 length = (long)GetCompressedFileSize(f.FullName);
             // Rounds up to whole clusters, e.g. 5000 bytes with 4096-byte clusters gives 8192; a
             // zero-length file gives 0.
