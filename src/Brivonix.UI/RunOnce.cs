@@ -77,12 +77,11 @@ namespace Brivonix.UI
             // gets a text block styled in the control's font.
             if (String.IsNullOrEmpty(strHint))
             {
-                Object             obj = new ContentPresenter { Content = hint };
-                presenter_ = (ContentPresenter)obj;
+                presenter_ = new ContentPresenter { Content = hint };
             }
             else
             {
-                object obj = new TextBlock
+                presenter_ = new TextBlock
                 {
                     Text       = strHint,
                     Foreground = control.Foreground,
@@ -93,7 +92,6 @@ namespace Brivonix.UI
                     FontWeight  = control.FontWeight,
                     Padding     = new Thickness(5, 0, 0, 0),
                 };
-                presenter_ = (TextBlock)obj;
             }
             presenter_.VerticalAlignment   = control.VerticalAlignment;
             presenter_.HorizontalAlignment = control.HorizontalAlignment;
