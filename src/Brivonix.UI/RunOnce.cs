@@ -141,7 +141,7 @@ namespace Brivonix.UI
             "Text",
             typeof(object),
             typeof(TextHint),
-            new FrameworkPropertyMetadata((object)null, OnTextChanged));
+            new FrameworkPropertyMetadata(null, OnTextChanged));
 
         /// <summary>
         /// Hooks the handlers when the attached value changes, unhooking them first so a control
