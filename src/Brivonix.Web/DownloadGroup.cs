@@ -62,14 +62,14 @@ namespace Brivonix.Web
                 }
                 foreach (var s in stats)
                 {
-                    TrafficStat list2 = null;
-                    if (!ds.TryGetValue(s.Source, out list2))
+                    TrafficStat total = null;
+                    if (!ds.TryGetValue(s.Source, out total))
                     {
-                        list2 = new TrafficStat { Source = s.Source };
-                        ds.Add(list2.Source, list2);
+                        total = new TrafficStat { Source = s.Source };
+                        ds.Add(total.Source, total);
                     }
-                    list2.DownloadedBytes += s.DownloadedBytes;
-                    list2.UploadedBytes += s.UploadedBytes;
+                    total.DownloadedBytes += s.DownloadedBytes;
+                    total.UploadedBytes += s.UploadedBytes;
                 }
             }
 
