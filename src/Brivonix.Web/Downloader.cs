@@ -149,11 +149,11 @@ namespace Brivonix.Web
             if (httpReq != null)
             {
                 // Set Accept-Language: <culture>-<country>,<language>;q=0.8
-                var time = System.Threading.Thread.CurrentThread.CurrentCulture;
+                var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
                 var ui = System.Threading.Thread.CurrentThread.CurrentUICulture;
 #if !__MonoCS__
-                httpReq.Headers[HttpRequestHeader.AcceptLanguage] = time.Name +
-                    "," + time.TwoLetterISOLanguageName + ";q=0.8,"
+                httpReq.Headers[HttpRequestHeader.AcceptLanguage] = culture.Name +
+                    "," + culture.TwoLetterISOLanguageName + ";q=0.8,"
                     + ui.Name + ";q=0.6," + ui.TwoLetterISOLanguageName + ";q=0.4";
 #endif
             }
