@@ -575,10 +575,9 @@ namespace Brivonix.Web
             if (streamOnly_)
             {
                 args_.Stream = src_;
-                var tcs = Task.Factory.StartNew(() => {
+                return Task.Factory.StartNew(() => {
                     return ProcessStream();
                 });
-                return tcs;
             }
 
             return ProcessFileDownload(httpRes);
