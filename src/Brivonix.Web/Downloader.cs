@@ -220,7 +220,7 @@ namespace Brivonix.Web
                 // wait until pauser completes before going ahead with Run().
                 return pauser_.Task.ContinueWith(d => { retry_ = false; return Run(d); }).Unwrap();
             }
-            return Run((Task)null);
+            return Run(null);
         }
 
         Task<DownloadedArgs> Run(Task t) // dummy arg so it can be used for a continuation
