@@ -149,11 +149,11 @@ namespace Brivonix.Web
             if (httpReq != null)
             {
                 // Set Accept-Language: <culture>-<country>,<language>;q=0.8
-                var time = System.Threading.Thread.CurrentThread.CurrentCulture;
+                var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
                 var ui = System.Threading.Thread.CurrentThread.CurrentUICulture;
 #if !__MonoCS__
-                httpReq.Headers[HttpRequestHeader.AcceptLanguage] = time.Name +
-                    "," + time.TwoLetterISOLanguageName + ";q=0.8,"
+                httpReq.Headers[HttpRequestHeader.AcceptLanguage] = culture.Name +
+                    "," + culture.TwoLetterISOLanguageName + ";q=0.8,"
                     + ui.Name + ";q=0.6," + ui.TwoLetterISOLanguageName + ";q=0.4";
 #endif
             }
@@ -220,7 +220,7 @@ namespace Brivonix.Web
                 // wait until pauser completes before going ahead with Run().
                 return pauser_.Task.ContinueWith(d => { retry_ = false; return Run(d); }).Unwrap();
             }
-            return Run((Task)null);
+            return Run(null);
         }
 
         Task<DownloadedArgs> Run(Task t) // dummy arg so it can be used for a continuation
@@ -575,10 +575,9 @@ namespace Brivonix.Web
             if (streamOnly_)
             {
                 args_.Stream = src_;
-                var tcs = Task.Factory.StartNew(() => {
+                return Task.Factory.StartNew(() => {
                     return ProcessStream();
                 });
-                return tcs;
             }
 
             return ProcessFileDownload(httpRes);
