@@ -338,8 +338,8 @@ namespace Brivonix.Install
 			// Setup installer state and always send installer start info
 			InstallStartup();
 
-			bool alreadyInstalled = AlreadyRunning();
-			if (alreadyInstalled)
+			bool alreadyRunning = AlreadyRunning();
+			if (alreadyRunning)
 			{
 				viewModel_.State = InstallationState.AnotherRunning;
 				Engine.Log(LogLevel.Verbose, "Another identical installer is already running");
@@ -365,12 +365,12 @@ namespace Brivonix.Install
 					};
 
 					view_.Show();
-					if (!alreadyInstalled)
+					if (!alreadyRunning)
 					{
 						Engine.Detect(viewModel_.ViewWindowHandle);
 					}
 				}
-				else if (!alreadyInstalled)
+				else if (!alreadyRunning)
 				{
 					Engine.Detect();
 				}
@@ -382,7 +382,7 @@ namespace Brivonix.Install
 
 			Dispatcher.Run();
 
-			if (!alreadyInstalled && model_.PlannedAction == LaunchAction.Uninstall)
+			if (!alreadyRunning && model_.PlannedAction == LaunchAction.Uninstall)
 			{
 				ServerCalls.SendUninstallMessage(model_.GTID);
 			}
@@ -397,7 +397,7 @@ namespace Brivonix.Install
 			PostTelemetry();
 
 			// Send analytics data
-			if (!alreadyInstalled)
+			if (!alreadyRunning)
 			{
 				var end = new InstallerEventFinished("0x" + model_.Result.ToString("x"));
 				end.Send();
