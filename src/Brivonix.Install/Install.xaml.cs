@@ -34,15 +34,15 @@ namespace Brivonix.Install
 
             // ShowDialog returns null when the window closes without either button. That case
             // leaves EulaAccepted unchanged, yet it is still reported to telemetry.
-            bool? DialogWindow = eulaWindow.ShowDialog();
-            InstallerEventViewEula ie = new InstallerEventViewEula(DialogWindow);
+            bool? dialogResult = eulaWindow.ShowDialog();
+            InstallerEventViewEula ie = new InstallerEventViewEula(dialogResult);
             ie.Send();
-            if (DialogWindow == true)
+            if (dialogResult == true)
             {
                 model_.EulaAccepted = true;
                 return;
             }
-            if (DialogWindow == false)
+            if (dialogResult == false)
             {
                 model_.EulaAccepted = false;
                 return;

@@ -1017,8 +1017,8 @@ namespace Brivonix.Install
 
             }
 
-            var packageRestart = new InstallerEventPackageComplete(e.PackageId, "0x" + e.Status.ToString("x"), e.Status);
-            packageRestart.Send();
+            var packageComplete = new InstallerEventPackageComplete(e.PackageId, "0x" + e.Status.ToString("x"), e.Status);
+            packageComplete.Send();
         }
 
 
@@ -1268,8 +1268,8 @@ namespace Brivonix.Install
                 }
                 else // Failure.
                 {
-                    Win32Exception e2 = new Win32Exception(e.Status);
-                    String output = e2.Message;
+                    Win32Exception win32Exception = new Win32Exception(e.Status);
+                    String output = win32Exception.Message;
                     ErrorText = "0x" + e.Status.ToString("x") + " - " + output;
                     this.State = InstallationState.Failed;
                 }

@@ -113,10 +113,10 @@ namespace Brivonix.Install
 			}
 			InstallDirectory = path;
 
-			var xx = Delivery.Utils.GetRegistryValue<bool?>("", "Torrent", Delivery.Utils.RegistryOptions.UserOnly);
-			if (xx != null)
+			var savedEnableTorrents = Delivery.Utils.GetRegistryValue<bool?>("", "Torrent", Delivery.Utils.RegistryOptions.UserOnly);
+			if (savedEnableTorrents != null)
 			{
-				EnableTorrents = xx.Value;
+				EnableTorrents = savedEnableTorrents.Value;
 			}
 			else
 			{

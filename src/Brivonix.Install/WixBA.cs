@@ -223,13 +223,13 @@ namespace Brivonix.Install
 				}
 				catch (Exception ex)
 				{
-					string str = Marshal.GetLastWin32Error().ToString();
+					string lastError = Marshal.GetLastWin32Error().ToString();
 
 					Log(LogLevel.Error, "Error Opening - " + builder + " -> " + ex.Message);
 
 					var err = new InstallerEventError(
 						"Error Opening - " + builder + " -> " + ex.Message);
-					err.SetProperty("error_code", str, DataType.Integer);
+					err.SetProperty("error_code", lastError, DataType.Integer);
 					err.Send();
 				}
 			}
