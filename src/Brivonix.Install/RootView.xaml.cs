@@ -38,16 +38,16 @@ namespace Brivonix.Install
 
             if (!String.IsNullOrEmpty(model_.Model.BrandingName))
             {
-                Uri loc0 = new Uri(config, "ui-branding/" + model_.Model.BrandingName + "/" +
+                Uri brandingBanner = new Uri(config, "ui-branding/" + model_.Model.BrandingName + "/" +
                     model_.Model.GameShortName + "/banner.png");
-                locations.Add(loc0);
+                locations.Add(brandingBanner);
             }
 
-            Uri loc1 = new Uri(config, "ui/" + model_.Model.GameShortName + "/banner.png");
-            locations.Add(loc1);
+            Uri gameBanner = new Uri(config, "ui/" + model_.Model.GameShortName + "/banner.png");
+            locations.Add(gameBanner);
 
-            Uri loc2 = new Uri(System.IO.Path.Combine(WixBA.PayloadDir, "banner.png"));
-            locations.Add(loc2);
+            Uri payloadBanner = new Uri(System.IO.Path.Combine(WixBA.PayloadDir, "banner.png"));
+            locations.Add(payloadBanner);
 
             // Locations are tried in list order: branded banner, game banner, then the local
             // payload copy. The enumerator is a struct passed by value, so each retry carries its
