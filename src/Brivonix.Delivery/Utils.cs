@@ -67,17 +67,17 @@ namespace Brivonix.Delivery
             if (File.Exists(exePath))
                 return exePath;
 
-            string platformSpecificDir = "";
+            string platformSpecificPath = "";
             if (System.Environment.Is64BitProcess)
             {
-                platformSpecificDir = Path.Combine(path, "x64", exeName);
+                platformSpecificPath = Path.Combine(path, "x64", exeName);
             }
             else
             {
-                platformSpecificDir = Path.Combine(path, "x86", exeName);
+                platformSpecificPath = Path.Combine(path, "x86", exeName);
             }
-            if (File.Exists(platformSpecificDir))
-                return platformSpecificDir;
+            if (File.Exists(platformSpecificPath))
+                return platformSpecificPath;
 
             // Returning null rather than throwing lets callers probe for optional files.
             return null;
