@@ -211,7 +211,7 @@ namespace Brivonix.Codecs
 							foreach (var chunk in opusObj.Extras)
 							{ 
 								//skip data chunk
-								var chunkType = chunk.Key.name.ToString();
+								var chunkType = chunk.Key.name;
 								if (chunkType == "data")
 									continue;
 
@@ -229,20 +229,20 @@ namespace Brivonix.Codecs
 								if (updatedChunk != null)
 								{
 									wavData.RemoveChunk(updatedChunk);
-									wavData.AddChunk(chunk.Key.name, (int)chunk.Value.Length, updatedChunk.offset);
+									wavData.AddChunk(chunk.Key.name, chunk.Value.Length, updatedChunk.offset);
 									outputChunks.Remove(updatedChunk);
 								}
 								else
 								{
-									wavData.AddChunk(chunk.Key.name, (int)chunk.Value.Length, currentDataPos);
+									wavData.AddChunk(chunk.Key.name, chunk.Value.Length, currentDataPos);
 								}
 
-								currentDataPos += (int)chunk.Value.Length;
+								currentDataPos += chunk.Value.Length;
 							}
 
 							wavData.Validate();
 
-							output.SetLength((long)wavData.FileSize);
+							output.SetLength(wavData.FileSize);
 
 							wavData.Write(output.GetBuffer());
 
@@ -349,7 +349,7 @@ namespace Brivonix.Codecs
 
 			wavData.Validate();
 
-			output.SetLength((long)wavData.FileSize);
+			output.SetLength(wavData.FileSize);
 			wavData.Write(output.GetBuffer());
 
 

@@ -119,7 +119,7 @@ namespace Brivonix.Codecs
 
 				while (nulltarminator == false)
 				{
-					char s = (char)reader.ReadChar();
+					char s = reader.ReadChar();
 					if (s != 0)
 						stringBuilder.Append(s);
 					else
@@ -270,7 +270,7 @@ namespace Brivonix.Codecs
 				var targetRate = ClampSampleRate(pcmWav.SampleRate);
 				var resampled = new byte[(int)((pcmWav.SampleRate * pcmWav.BitsPerSample * pcmWav.Channels * (pcmWav.Duration + 1.0f)) / 8) * 2];
 
-				outLen = Entry.ConvertSampleRate(pcmData, resampled, (float)targetRate);
+				outLen = Entry.ConvertSampleRate(pcmData, resampled, targetRate);
 				if (outLen <= 0)
 				{
 					Log.Add("FAILED : Resampling " + pcmWav.SampleRate + " -> " + targetRate);
@@ -376,7 +376,7 @@ namespace Brivonix.Codecs
 				writer.Write(LatestDataVersion);
 				writer.Write((short)Channels);
 				writer.Write(SampleRate);
-				writer.Write((float)Duration);
+				writer.Write(Duration);
 				writer.Write((short)BitsPerSample);
 				writer.Write(Bitrate);
 				writer.Write((CompressionType + "\0").ToCharArray());
