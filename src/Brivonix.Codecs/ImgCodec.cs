@@ -72,12 +72,7 @@ namespace Brivonix.Codecs
 
 		IImage Encode(IImage image, string destExt, Dictionary<string, object> convertOptions, string label, bool compressing)
 		{
-			var res = ImageManager.Convert(image, destExt, convertOptions);
-
-			if (res == null)
-				return null;
-
-			return res;
+			return ImageManager.Convert(image, destExt, convertOptions);
 		}
 	}
 }

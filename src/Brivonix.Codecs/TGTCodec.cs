@@ -266,8 +266,7 @@ namespace Brivonix.Codecs
           if (quality > 90)
             quality = 90;
           Log.Add("RETRY : error ratio " + error + " quality " + quality + " chroma " + chromaQuality + " " +label);
-          tgtImage = Encode(ddsImage, chromaQuality, quality, forceRGBA, label);
-          return tgtImage;
+          return Encode(ddsImage, chromaQuality, quality, forceRGBA, label);
         }
       }
       // Errors of 1 or more that were not retried, and negative results from Compare, reject the
