@@ -112,19 +112,19 @@ namespace Brivonix.Codecs
       {
         chromaQuality = 90;
       }
-      string upperMipsFilename = null;
       string lowerMipsFilename = null;
+      string upperMipsFilename = null;
       try
       {
-        upperMipsFilename = Path.Combine(outputDir, Path.GetFileNameWithoutExtension(inputFile) + ".low.dds");
-        lowerMipsFilename = Path.Combine(outputDir, Path.GetFileNameWithoutExtension(inputFile) + ".top.dds");
+        lowerMipsFilename = Path.Combine(outputDir, Path.GetFileNameWithoutExtension(inputFile) + ".low.dds");
+        upperMipsFilename = Path.Combine(outputDir, Path.GetFileNameWithoutExtension(inputFile) + ".top.dds");
         if (removeMips > 0)
         {
           using (Stream inputDds = new FileStream(inputFile, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read))
           {
-            using (Stream loResDds = new FileStream(upperMipsFilename, FileMode.Create, FileAccess.Write, FileShare.ReadWrite))
+            using (Stream loResDds = new FileStream(lowerMipsFilename, FileMode.Create, FileAccess.Write, FileShare.ReadWrite))
             {
-              using (Stream hiResDds = new FileStream(lowerMipsFilename, FileMode.Create, FileAccess.Write, FileShare.ReadWrite))
+              using (Stream hiResDds = new FileStream(upperMipsFilename, FileMode.Create, FileAccess.Write, FileShare.ReadWrite))
               {
                 try
                 {
@@ -143,13 +143,13 @@ namespace Brivonix.Codecs
         else
         {
           // no split needed
-          upperMipsFilename = inputFile;
-          lowerMipsFilename = null;
+          lowerMipsFilename = inputFile;
+          upperMipsFilename = null;
         }
         // low res TGT
-        using (Stream uppperMipsDdsStream = new FileStream(upperMipsFilename, FileMode.Open, FileAccess.Read, FileShare.Read))
+        using (Stream lowerMipsDdsStream = new FileStream(lowerMipsFilename, FileMode.Open, FileAccess.Read, FileShare.Read))
         {
-          DdsImage ddsImage = ImageManager.Load(uppperMipsDdsStream, ".dds") as DdsImage;
+          DdsImage ddsImage = ImageManager.Load(lowerMipsDdsStream, ".dds") as DdsImage;
           // Files matching IsNormalMap are encoded as full RGBA.
           ITGTexture tgtImage = Encode(ddsImage, chromaQuality, quality, IsNormalMap.IsMatch(inputFile), Path.GetFileName(inputFile));
           if (tgtImage == null)
@@ -161,16 +161,16 @@ namespace Brivonix.Codecs
         }
 
         // cleanup temporary low res file
-        if (upperMipsFilename != inputFile)
-          File.Delete(upperMipsFilename);
+        if (lowerMipsFilename != inputFile)
+          File.Delete(lowerMipsFilename);
 
         // high res TGT
-        if (!string.IsNullOrEmpty(lowerMipsFilename))
+        if (!string.IsNullOrEmpty(upperMipsFilename))
         {
           string qualityFilename = Path.Combine(qualityDir, Path.GetFileName(outputFilename));
-          using (Stream lowerMipsDdsStream = new FileStream(lowerMipsFilename, FileMode.Open, FileAccess.Read, FileShare.Read))
+          using (Stream upperMipsDdsStream = new FileStream(upperMipsFilename, FileMode.Open, FileAccess.Read, FileShare.Read))
           {
-            DdsImage ddsImage = ImageManager.Load(lowerMipsDdsStream, ".dds") as DdsImage;
+            DdsImage ddsImage = ImageManager.Load(upperMipsDdsStream, ".dds") as DdsImage;
             ITGTexture tgtImage = Encode(ddsImage, chromaQuality, quality, IsNormalMap.IsMatch(inputFile), Path.GetFileName(inputFile));
             if (tgtImage == null)
               return null;
@@ -181,18 +181,18 @@ namespace Brivonix.Codecs
           }
 
           // cleanup temporary high res file
-          File.Delete(lowerMipsFilename);
+          File.Delete(upperMipsFilename);
         }
       }
       catch (Exception xx)
       {
         Log.Add("FAILED : " + xx.Message);
         // cleanup temp files
-        if (File.Exists(upperMipsFilename) && upperMipsFilename != inputFile)
-          File.Delete(upperMipsFilename);
-
-        if (File.Exists(lowerMipsFilename))
+        if (File.Exists(lowerMipsFilename) && lowerMipsFilename != inputFile)
           File.Delete(lowerMipsFilename);
+
+        if (File.Exists(upperMipsFilename))
+          File.Delete(upperMipsFilename);
 
         if (File.Exists(outputFilename))
           File.Delete(outputFilename);
@@ -368,18 +368,18 @@ namespace Brivonix.Codecs
       DdsHeader header = DdsHeader.LoadHeader(ddsStream);
       // The header is read twice so that the two header objects can be changed independently.
       ddsStream.Seek(0, SeekOrigin.Begin);
-      DdsHeader lowMipsheader = DdsHeader.LoadHeader(ddsStream);
+      DdsHeader upperMipsHeader = DdsHeader.LoadHeader(ddsStream);
 
       if (header.Caps2 != 0 || header.Depth != 0)
       {
         return false;
       }
       // The header for the removed top levels claims only those levels.
-      lowMipsheader.MipMapCount = numLevelsToRemove;
+      upperMipsHeader.MipMapCount = numLevelsToRemove;
       if (upperMips != null)
       {
-        BinaryWriter uppperMips = new BinaryWriter(upperMips);
-        lowMipsheader.WriteHeader(uppperMips);
+        BinaryWriter upperMipsWriter = new BinaryWriter(upperMips);
+        upperMipsHeader.WriteHeader(upperMipsWriter);
       }
       for (int i=0; i<numLevelsToRemove; i++)
       {
