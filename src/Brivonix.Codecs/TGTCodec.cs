@@ -184,9 +184,9 @@ namespace Brivonix.Codecs
           File.Delete(upperMipsFilename);
         }
       }
-      catch (Exception xx)
+      catch (Exception ex)
       {
-        Log.Add("FAILED : " + xx.Message);
+        Log.Add("FAILED : " + ex.Message);
         // cleanup temp files
         if (File.Exists(lowerMipsFilename) && lowerMipsFilename != inputFile)
           File.Delete(lowerMipsFilename);
