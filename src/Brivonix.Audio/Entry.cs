@@ -13,18 +13,18 @@ namespace Brivonix.Audio
 		{
 			// Both paths are copied to unmanaged null-terminated UTF-16 buffers for the native
 			// decoder.
-			IntPtr intPtr1 = System.Runtime.InteropServices.Marshal.StringToHGlobalUni(inputFilename);
-			void* inputFilename_ = intPtr1.ToPointer();
+			IntPtr inputBuffer = System.Runtime.InteropServices.Marshal.StringToHGlobalUni(inputFilename);
+			void* inputFilename_ = inputBuffer.ToPointer();
 
-			IntPtr intPtr2 = System.Runtime.InteropServices.Marshal.StringToHGlobalUni(outputFilename);
-			char* outputFilename_ = (char*)intPtr2.ToPointer();
+			IntPtr outputBuffer = System.Runtime.InteropServices.Marshal.StringToHGlobalUni(outputFilename);
+			char* outputFilename_ = (char*)outputBuffer.ToPointer();
 
 			bool result = Decode((char*)inputFilename_, outputFilename_);
 
 			// The buffers are freed only after Decode returns, because the native side reads them
 			// during the call.
-			System.Runtime.InteropServices.Marshal.FreeHGlobal(intPtr1);
-			System.Runtime.InteropServices.Marshal.FreeHGlobal(intPtr2);
+			System.Runtime.InteropServices.Marshal.FreeHGlobal(inputBuffer);
+			System.Runtime.InteropServices.Marshal.FreeHGlobal(outputBuffer);
 
 			return result;
 		}

@@ -38,20 +38,20 @@ namespace Brivonix.Audio
 		public unsafe void AddChunk(string name, int size, long fileOffset)
 		{
 			// ANSI conversion turns characters outside the system code page into substitutes.
-			IntPtr intPtr = System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(name);
-			sbyte* aName = (sbyte*)intPtr.ToPointer();
+			IntPtr nameBuffer = System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(name);
+			sbyte* aName = (sbyte*)nameBuffer.ToPointer();
 
 			Add_Chunk(info_, aName, size, fileOffset);
-			System.Runtime.InteropServices.Marshal.FreeHGlobal(intPtr);
+			System.Runtime.InteropServices.Marshal.FreeHGlobal(nameBuffer);
 		}
 
 		public unsafe void RemoveChunk(ChunkInfo chunk)
 		{
-			IntPtr intPtr = System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(chunk.name);
-			sbyte* aName = (sbyte*)intPtr.ToPointer();
+			IntPtr nameBuffer = System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(chunk.name);
+			sbyte* aName = (sbyte*)nameBuffer.ToPointer();
 
 			Remove_Chunk(info_, aName, chunk.size, chunk.offset);
-			System.Runtime.InteropServices.Marshal.FreeHGlobal(intPtr);
+			System.Runtime.InteropServices.Marshal.FreeHGlobal(nameBuffer);
 		}
 
 		public unsafe void Validate()
