@@ -14,12 +14,12 @@ namespace Brivonix.Audio
 			// Both paths are copied to unmanaged null-terminated UTF-16 buffers for the native
 			// decoder.
 			IntPtr inputBuffer = System.Runtime.InteropServices.Marshal.StringToHGlobalUni(inputFilename);
-			void* inputFilename_ = inputBuffer.ToPointer();
+			char* inputFilename_ = (char*)inputBuffer.ToPointer();
 
 			IntPtr outputBuffer = System.Runtime.InteropServices.Marshal.StringToHGlobalUni(outputFilename);
 			char* outputFilename_ = (char*)outputBuffer.ToPointer();
 
-			bool result = Decode((char*)inputFilename_, outputFilename_);
+			bool result = Decode(inputFilename_, outputFilename_);
 
 			// The buffers are freed only after Decode returns, because the native side reads them
 			// during the call.

@@ -110,7 +110,7 @@ namespace Brivonix.Audio
 			if (info != null)
 			{
 				Destroy_Format(info);
-				info_ = (WAVData*)null;
+				info_ = null;
 			}
 		}
 
