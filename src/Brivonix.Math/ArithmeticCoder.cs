@@ -33,7 +33,7 @@ namespace Brivonix.Math
             // probabilities come back as they are. The uint sum can wrap if the inputs are large.
             double divideBy = 1 << 30;
 
-            uint factor = (uint)(System.Math.Ceiling(((double)total) / (double)divideBy));
+            uint factor = (uint)(System.Math.Ceiling(((double)total) / divideBy));
 
             if (factor<=1) return probs;
 
@@ -265,7 +265,7 @@ namespace Brivonix.Math
                     }
                 }
 
-                current = (uint)(minIndex + (maxIndex - minIndex) / 2);
+                current = minIndex + (maxIndex - minIndex) / 2;
 
                 uint upperBound = this.codingUpperBounds_[current];
 

@@ -82,11 +82,11 @@ namespace Brivonix.Math
 
         public UInt32 DecodeSymbol()
         {
-            UInt64 range = (UInt64)Range;
+            UInt64 range = Range;
 
             // Maps the 32-bit window at the stream head back to a cumulative count. The +1 and -1
             // make it agree with the encoder's UpperBound - 1 rounding.
-            UInt32 currentChartLocation = (UInt32)((((UInt64)(((UInt64)Code.StreamHeadAsUInt32 - LowerBound + 1ul) * symbolCount_) - 1) / range));
+            UInt32 currentChartLocation = (UInt32)(((((UInt64)Code.StreamHeadAsUInt32 - LowerBound + 1ul) * symbolCount_ - 1) / range));
             return currentChartLocation;
         }
 

@@ -146,7 +146,7 @@ namespace Brivonix.Math
 
                 if (firstByte_ + 1 < bits_.Length && firstBit_ != 31)
                 {
-                    UInt32 back = (UInt32)bits_[firstByte_ + 1];
+                    UInt32 back = bits_[firstByte_ + 1];
 
                     back >>= (firstBit_ + 1);
 

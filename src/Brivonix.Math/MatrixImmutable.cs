@@ -223,7 +223,7 @@ namespace Brivonix.Math
                 alphaBeta[xIndex, i] = a;
                 // determine if our current pivot value is larger than our largest one found so far.
                 // apply element scale factors for scaled partial pivoting
-                float pivotValue = System.Math.Abs((float)a) * scaleFactors[i];
+                float pivotValue = System.Math.Abs(a) * scaleFactors[i];
                 if (pivotValue >= largestPivotValue)
                 {
                     largestPivotValue = pivotValue;

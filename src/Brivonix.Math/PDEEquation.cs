@@ -192,7 +192,7 @@ namespace Brivonix.Math
             for (int i = 0; i < surf_order / 2; i++)
             {
                 rows[i * 2] = (float)System.Math.Pow(u, i) * (float)System.Math.Exp((double)(fourier_mode) * u);
-                rows[i * 2 + 1] = (float)System.Math.Pow(u, i) * (float)System.Math.Exp((double)(-1.0 * fourier_mode) * u);
+                rows[i * 2 + 1] = (float)System.Math.Pow(u, i) * (float)System.Math.Exp((-1.0 * fourier_mode) * u);
             }
             return rows;
         }
