@@ -111,9 +111,7 @@ namespace Brivonix.Math
 
             var area = 0.5f * difference * (eval_startX + eval_endX);
 
-            var total = area;
-
-            return total;
+            return area;
         }
 
         /// <summary>
