@@ -156,11 +156,11 @@ namespace Brivonix.Math
                     fcs.outerMiddleFourier.BCoefficients[n],
                     fcs.outerFourier.BCoefficients[n]
                 };
-                Vector4fImmutable bnInputVector = new Vector4fImmutable(anV);
-                Vector4fImmutable cnInputVector = new Vector4fImmutable(bnV);
+                Vector4fImmutable anInputVector = new Vector4fImmutable(anV);
+                Vector4fImmutable bnInputVector = new Vector4fImmutable(bnV);
 
-                Vector4fImmutable anVector = decomposedAn_[n].SolveSystem(bnInputVector);
-                Vector4fImmutable bnVector = decomposedAn_[n].SolveSystem(cnInputVector);
+                Vector4fImmutable anVector = decomposedAn_[n].SolveSystem(anInputVector);
+                Vector4fImmutable bnVector = decomposedAn_[n].SolveSystem(bnInputVector);
 
                 anVectors.Add(anVector);
                 bnVectors.Add(bnVector);

@@ -44,8 +44,8 @@ namespace Brivonix.Math
             bCoefficients_ = new List<float>(numberOfModes);
 
             // Resamples the signal onto 1000 evenly spaced angles before fitting.
-            var AllowedValues = Expand(signal, angles);
-            analyseSignal(AllowedValues[0], AllowedValues[1], numberOfModes);
+            var expanded = Expand(signal, angles);
+            analyseSignal(expanded[0], expanded[1], numberOfModes);
 
         }
 
