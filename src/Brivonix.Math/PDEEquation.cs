@@ -156,11 +156,11 @@ namespace Brivonix.Math
                     fcs.outerMiddleFourier.BCoefficients[n],
                     fcs.outerFourier.BCoefficients[n]
                 };
-                Vector4fImmutable bnInputVector = new Vector4fImmutable(anV);
-                Vector4fImmutable cnInputVector = new Vector4fImmutable(bnV);
+                Vector4fImmutable anInputVector = new Vector4fImmutable(anV);
+                Vector4fImmutable bnInputVector = new Vector4fImmutable(bnV);
 
-                Vector4fImmutable anVector = decomposedAn_[n].SolveSystem(bnInputVector);
-                Vector4fImmutable bnVector = decomposedAn_[n].SolveSystem(cnInputVector);
+                Vector4fImmutable anVector = decomposedAn_[n].SolveSystem(anInputVector);
+                Vector4fImmutable bnVector = decomposedAn_[n].SolveSystem(bnInputVector);
 
                 anVectors.Add(anVector);
                 bnVectors.Add(bnVector);
@@ -192,7 +192,7 @@ namespace Brivonix.Math
             for (int i = 0; i < surf_order / 2; i++)
             {
                 rows[i * 2] = (float)System.Math.Pow(u, i) * (float)System.Math.Exp((double)(fourier_mode) * u);
-                rows[i * 2 + 1] = (float)System.Math.Pow(u, i) * (float)System.Math.Exp((double)(-1.0 * fourier_mode) * u);
+                rows[i * 2 + 1] = (float)System.Math.Pow(u, i) * (float)System.Math.Exp((-1.0 * fourier_mode) * u);
             }
             return rows;
         }
