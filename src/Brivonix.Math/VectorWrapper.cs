@@ -66,7 +66,7 @@ namespace Brivonix.Math
         {
             get
             {
-                return x_ * x_ + y_ * y_ + z_ * z_ + w_ * w_;
+                return (float)(x_ * x_ + y_ * y_ + z_ * z_ + w_ * w_);
             }
         }
 
@@ -173,7 +173,7 @@ namespace Brivonix.Math
 
         public float DotProduct(Vector4f inputVector)
         {
-            return x_ * inputVector.x_ + y_ * inputVector.y_ + z_ * inputVector.z_ + w_ * inputVector.w_;
+            return (float)(x_ * inputVector.x_ + y_ * inputVector.y_ + z_ * inputVector.z_ + w_ * inputVector.w_);
         }
 
         public void Add(Vector4f a)
