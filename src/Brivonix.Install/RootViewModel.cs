@@ -32,7 +32,7 @@ namespace Brivonix.Install
 
     public class RootViewModel : PropertyNotifyBase
     {
-        private Model m_ = null;
+        private Model model_ = null;
         private bool dirOverride_ = false;
 
         private ICommand cancelCommand = null;
@@ -64,13 +64,13 @@ namespace Brivonix.Install
 
         public System.Windows.Window Owner { get; set; }
 
-        public Model Model { get { return m_; } }
+        public Model Model { get { return model_; } }
 
         public string InstallerTitle
         {
             get
             {
-                return m_.Engine.FormatString(Resources.InstallStrings.Caption);
+                return model_.Engine.FormatString(Resources.InstallStrings.Caption);
             }
         }
 
@@ -90,7 +90,7 @@ namespace Brivonix.Install
         {
             get
             {
-                return m_.LogFile;
+                return model_.LogFile;
             }
         }
 
@@ -98,7 +98,7 @@ namespace Brivonix.Install
         {
             get
             {
-                return m_.Version;
+                return model_.Version;
             }
         }
 
@@ -106,7 +106,7 @@ namespace Brivonix.Install
         {
             get
             {
-                return m_.OnlyX64;
+                return model_.OnlyX64;
             }
         }
 
@@ -137,11 +137,11 @@ namespace Brivonix.Install
             set
             {
                 if (value == true)
-                    m_.AcceptedEULA = 1;
+                    model_.AcceptedEULA = 1;
                 else
-                    m_.AcceptedEULA = 0;
+                    model_.AcceptedEULA = 0;
                 eulaAccepted = value;
-                InstallerEula eula = new InstallerEula(m_.AcceptedEULA);
+                InstallerEula eula = new InstallerEula(model_.AcceptedEULA);
                 eula.Send();
                 OnPropertyChanged("EulaAccepted");
                 OnPropertyChanged("InstallEnabled");
@@ -165,7 +165,7 @@ namespace Brivonix.Install
                     {
                         if (fileName.IndexOf(c) != -1)
                         {
-                            m_.Engine.Log(LogLevel.Verbose, "ValidInstallLocation: false (illegal character in filename) " + c);
+                            model_.Engine.Log(LogLevel.Verbose, "ValidInstallLocation: false (illegal character in filename) " + c);
                             return false;
                         }
                     }
@@ -175,7 +175,7 @@ namespace Brivonix.Install
                     {
                         if (fullPath.IndexOf(c) != -1)
                         {
-                            m_.Engine.Log(LogLevel.Verbose, "ValidInstallLocation: false (illegal character in path) " + c);
+                            model_.Engine.Log(LogLevel.Verbose, "ValidInstallLocation: false (illegal character in path) " + c);
                             return false;
                         }
                     }
@@ -184,28 +184,28 @@ namespace Brivonix.Install
                     {
                         if (InstallDirectory.IndexOf(c) != -1)
                         {
-                            m_.Engine.Log(LogLevel.Verbose, "ValidInstallLocation: false (illegal character) " + c);
+                            model_.Engine.Log(LogLevel.Verbose, "ValidInstallLocation: false (illegal character) " + c);
                             return false;
                         }
                     }
                     if (InstallDirectory.Length<3)
                     {
-                        m_.Engine.Log(LogLevel.Verbose, "ValidInstallLocation: Not a valid path " + InstallDirectory);
+                        model_.Engine.Log(LogLevel.Verbose, "ValidInstallLocation: Not a valid path " + InstallDirectory);
                         return false;
                     }
                     if (Path.IsPathRooted(fullPath))
                     {
-                        m_.Engine.Log(LogLevel.Verbose, "ValidInstallLocation: true -> " + fullPath);
+                        model_.Engine.Log(LogLevel.Verbose, "ValidInstallLocation: true -> " + fullPath);
                         return true;
                     }
 
                 }
                 catch (Exception ex)
                 {
-                    m_.Engine.Log(LogLevel.Verbose, "ValidInstallLocation: false ->" + ex.Message);
+                    model_.Engine.Log(LogLevel.Verbose, "ValidInstallLocation: false ->" + ex.Message);
                     return false;
                 }
-                m_.Engine.Log(LogLevel.Verbose, "ValidInstallLocation: false");
+                model_.Engine.Log(LogLevel.Verbose, "ValidInstallLocation: false");
                 return false;
 
             }
@@ -217,9 +217,9 @@ namespace Brivonix.Install
             foreach(var value in charArray)
             {
                 if (Char.IsWhiteSpace(value))
-                    m_.Engine.Log(LogLevel.Verbose, String.Format(",\t{0:X4}", (Int32)value));
+                    model_.Engine.Log(LogLevel.Verbose, String.Format(",\t{0:X4}", (Int32)value));
                 else
-                    m_.Engine.Log(LogLevel.Verbose, String.Format("{0:c},\t{1:X4}", value, (Int32)value));
+                    model_.Engine.Log(LogLevel.Verbose, String.Format("{0:c},\t{1:X4}", value, (Int32)value));
             }
         }
         public bool ExitEnabled
@@ -305,7 +305,7 @@ namespace Brivonix.Install
             {
                 if (tryAgainCommand == null)
                 {
-                    tryAgainCommand = new RelayCommand(param => WixBA.Plan(m_.PlannedAction), param => State == InstallationState.Failed);
+                    tryAgainCommand = new RelayCommand(param => WixBA.Plan(model_.PlannedAction), param => State == InstallationState.Failed);
                 }
                 return tryAgainCommand;
             }
@@ -354,7 +354,7 @@ namespace Brivonix.Install
                         titleValue = Resources.InstallStrings.Title_Upgrading;
                         break;
                     case InstallationState.Applying:
-                        switch (m_.PlannedAction)
+                        switch (model_.PlannedAction)
                         {
                             case LaunchAction.Install:
                                 titleValue = Resources.InstallStrings.Title_Installing;
@@ -370,12 +370,12 @@ namespace Brivonix.Install
                                 titleValue = Resources.InstallStrings.Title_Updating;
                                 break;
                             default:
-                                titleValue = Resources.InstallStrings.Title_Error + (m_.PlannedAction).ToString();
+                                titleValue = Resources.InstallStrings.Title_Error + (model_.PlannedAction).ToString();
                                 break;
                         }
                         break;
                     case InstallationState.Applied:
-                        switch (m_.PlannedAction)
+                        switch (model_.PlannedAction)
                         {
                             case LaunchAction.Install:
                                 titleValue = Resources.InstallStrings.Title_SuccessfullyInstalled;
@@ -394,7 +394,7 @@ namespace Brivonix.Install
                                 titleValue = Resources.InstallStrings.HelpTitle;
                                 break;
                             default:
-                                titleValue = Resources.InstallStrings.Title_Error + (m_.PlannedAction).ToString();
+                                titleValue = Resources.InstallStrings.Title_Error + (model_.PlannedAction).ToString();
                                 break;
                         }
                         break;
@@ -403,9 +403,9 @@ namespace Brivonix.Install
                         {
                             titleValue = Resources.InstallStrings.Title_Cancelled;
                         }
-                        else if (LaunchAction.Unknown != m_.PlannedAction)
+                        else if (LaunchAction.Unknown != model_.PlannedAction)
                         {
-                            switch (m_.PlannedAction)
+                            switch (model_.PlannedAction)
                             {
                                 case LaunchAction.Install:
                                     titleValue = Resources.InstallStrings.Title_FailedToInstall;
@@ -421,7 +421,7 @@ namespace Brivonix.Install
                                     titleValue = Resources.InstallStrings.Title_FailedToUpdate;
                                     break;
                                 default:
-                                    titleValue = Resources.InstallStrings.Title_Error + (m_.PlannedAction).ToString();
+                                    titleValue = Resources.InstallStrings.Title_Error + (model_.PlannedAction).ToString();
                                     break;
                             }
                         }
@@ -446,35 +446,35 @@ namespace Brivonix.Install
         /// <param name="m"></param>
         public RootViewModel(Model m)
         {
-            m_ = m;
+            model_ = m;
 
             this.executingPackageOrderIndex = new Dictionary<string, int>();
             this.downloadRetries = new Dictionary<string, int>();
 
-            m_.Bootstrapper.ExecuteMsiMessage += new EventHandler<ExecuteMsiMessageEventArgs>(ExecuteMsiMessage);
-            m_.Bootstrapper.ExecuteProgress += new EventHandler<ExecuteProgressEventArgs>(ApplyExecuteProgress);
-            m_.Bootstrapper.PlanBegin += new EventHandler<PlanBeginEventArgs>(PlanBegin);
-            m_.Bootstrapper.PlanPackageComplete += new EventHandler<PlanPackageCompleteEventArgs>(PlanPackageComplete);
-            m_.Bootstrapper.ApplyPhaseCount += new EventHandler<ApplyPhaseCountArgs>(ApplyPhaseCount);
-            m_.Bootstrapper.Progress += new EventHandler<Microsoft.Tools.WindowsInstallerXml.Bootstrapper.ProgressEventArgs>(ApplyProgress);
-            m_.Bootstrapper.CacheAcquireProgress += new EventHandler<CacheAcquireProgressEventArgs>(CacheAcquireProgress);
-            m_.Bootstrapper.CacheComplete += new EventHandler<CacheCompleteEventArgs>(CacheComplete);
-            m_.Bootstrapper.DetectBegin += new EventHandler<DetectBeginEventArgs>(DetectBegin);
-            m_.Bootstrapper.DetectRelatedBundle += new EventHandler<DetectRelatedBundleEventArgs>(DetectedRelatedBundle);
-            m_.Bootstrapper.DetectComplete += new EventHandler<DetectCompleteEventArgs>(DetectComplete);
-            m_.Bootstrapper.PlanPackageBegin += new EventHandler<PlanPackageBeginEventArgs>(PlanPackageBegin);
-            m_.Bootstrapper.PlanComplete += new EventHandler<PlanCompleteEventArgs>(PlanComplete);
-            m_.Bootstrapper.ApplyBegin += new EventHandler<ApplyBeginEventArgs>(ApplyBegin);
-            m_.Bootstrapper.CacheAcquireBegin += new EventHandler<CacheAcquireBeginEventArgs>(CacheAcquireBegin);
-            m_.Bootstrapper.CacheAcquireComplete += new EventHandler<CacheAcquireCompleteEventArgs>(CacheAcquireComplete);
-            m_.Bootstrapper.ExecutePackageBegin += new EventHandler<ExecutePackageBeginEventArgs>(ExecutePackageBegin);
-            m_.Bootstrapper.ExecutePackageComplete += new EventHandler<ExecutePackageCompleteEventArgs>(ExecutePackageComplete);
-            m_.Bootstrapper.Error += new EventHandler<Microsoft.Tools.WindowsInstallerXml.Bootstrapper.ErrorEventArgs>(ExecuteError);
-            m_.Bootstrapper.ResolveSource += new EventHandler<ResolveSourceEventArgs>(ResolveSource);
-            m_.Bootstrapper.ApplyComplete += new EventHandler<ApplyCompleteEventArgs>(ApplyComplete);
-            m_.Bootstrapper.DetectUpdateBegin += new EventHandler<DetectUpdateBeginEventArgs>(DetectUpdateBegin);
-            m_.Bootstrapper.DetectUpdate += new EventHandler<DetectUpdateEventArgs>(DetectUpdate);
-            m_.Bootstrapper.DetectUpdateComplete += new EventHandler<DetectUpdateCompleteEventArgs>(DetectUpdateComplete);
+            model_.Bootstrapper.ExecuteMsiMessage += new EventHandler<ExecuteMsiMessageEventArgs>(ExecuteMsiMessage);
+            model_.Bootstrapper.ExecuteProgress += new EventHandler<ExecuteProgressEventArgs>(ApplyExecuteProgress);
+            model_.Bootstrapper.PlanBegin += new EventHandler<PlanBeginEventArgs>(PlanBegin);
+            model_.Bootstrapper.PlanPackageComplete += new EventHandler<PlanPackageCompleteEventArgs>(PlanPackageComplete);
+            model_.Bootstrapper.ApplyPhaseCount += new EventHandler<ApplyPhaseCountArgs>(ApplyPhaseCount);
+            model_.Bootstrapper.Progress += new EventHandler<Microsoft.Tools.WindowsInstallerXml.Bootstrapper.ProgressEventArgs>(ApplyProgress);
+            model_.Bootstrapper.CacheAcquireProgress += new EventHandler<CacheAcquireProgressEventArgs>(CacheAcquireProgress);
+            model_.Bootstrapper.CacheComplete += new EventHandler<CacheCompleteEventArgs>(CacheComplete);
+            model_.Bootstrapper.DetectBegin += new EventHandler<DetectBeginEventArgs>(DetectBegin);
+            model_.Bootstrapper.DetectRelatedBundle += new EventHandler<DetectRelatedBundleEventArgs>(DetectedRelatedBundle);
+            model_.Bootstrapper.DetectComplete += new EventHandler<DetectCompleteEventArgs>(DetectComplete);
+            model_.Bootstrapper.PlanPackageBegin += new EventHandler<PlanPackageBeginEventArgs>(PlanPackageBegin);
+            model_.Bootstrapper.PlanComplete += new EventHandler<PlanCompleteEventArgs>(PlanComplete);
+            model_.Bootstrapper.ApplyBegin += new EventHandler<ApplyBeginEventArgs>(ApplyBegin);
+            model_.Bootstrapper.CacheAcquireBegin += new EventHandler<CacheAcquireBeginEventArgs>(CacheAcquireBegin);
+            model_.Bootstrapper.CacheAcquireComplete += new EventHandler<CacheAcquireCompleteEventArgs>(CacheAcquireComplete);
+            model_.Bootstrapper.ExecutePackageBegin += new EventHandler<ExecutePackageBeginEventArgs>(ExecutePackageBegin);
+            model_.Bootstrapper.ExecutePackageComplete += new EventHandler<ExecutePackageCompleteEventArgs>(ExecutePackageComplete);
+            model_.Bootstrapper.Error += new EventHandler<Microsoft.Tools.WindowsInstallerXml.Bootstrapper.ErrorEventArgs>(ExecuteError);
+            model_.Bootstrapper.ResolveSource += new EventHandler<ResolveSourceEventArgs>(ResolveSource);
+            model_.Bootstrapper.ApplyComplete += new EventHandler<ApplyCompleteEventArgs>(ApplyComplete);
+            model_.Bootstrapper.DetectUpdateBegin += new EventHandler<DetectUpdateBeginEventArgs>(DetectUpdateBegin);
+            model_.Bootstrapper.DetectUpdate += new EventHandler<DetectUpdateEventArgs>(DetectUpdate);
+            model_.Bootstrapper.DetectUpdateComplete += new EventHandler<DetectUpdateCompleteEventArgs>(DetectUpdateComplete);
 
             PropertyChanged += new PropertyChangedEventHandler(RootPropertyChanged);
             this.updateState_ = UpdateState.Initializing;
@@ -506,7 +506,7 @@ namespace Brivonix.Install
                         {
                             this.Cancelled = MaybeCancel();
                             if (this.Cancelled)
-                                m_.Engine.Log(LogLevel.Standard, "User cancelled install.");
+                                model_.Engine.Log(LogLevel.Standard, "User cancelled install.");
                         }
                     }, param => { return (InstallationState.Applying == this.State); });
                 }
@@ -572,19 +572,19 @@ namespace Brivonix.Install
                         return exSavedSettings.InstallDirectory;
                     }
                 }
-                return m_.InstallDirectory;
+                return model_.InstallDirectory;
             }
             set
             {
                 dirOverride_ = true;
-                m_.InstallDirectory = value;
+                model_.InstallDirectory = value;
                 currentDriveInfo_ = new DriveHelper(value);
                 OnPropertyChanged("InstallDirectory");
                 OnPropertyChanged("AvailableSpace");
                 OnPropertyChanged("EnoughDiskSpace");
 
 
-                InstallerEventFreeSpace freeSpaceCheck = new InstallerEventFreeSpace(currentDriveInfo_.AvailableFreeSpace, m_.RequiredSpace, currentDriveInfo_.IsWriteable, m_.InstallDirectory);
+                InstallerEventFreeSpace freeSpaceCheck = new InstallerEventFreeSpace(currentDriveInfo_.AvailableFreeSpace, model_.RequiredSpace, currentDriveInfo_.IsWriteable, model_.InstallDirectory);
                 freeSpaceCheck.Send();
             }
 
@@ -594,7 +594,7 @@ namespace Brivonix.Install
         {
             get
             {
-                return Helpers.SpacePresenter(m_.RequiredSpace);
+                return Helpers.SpacePresenter(model_.RequiredSpace);
             }
         }
 
@@ -618,7 +618,7 @@ namespace Brivonix.Install
                 {
                     currentDriveInfo_ = new DriveHelper(InstallDirectory);
                 }
-                return currentDriveInfo_.IsReady && ((currentDriveInfo_.AvailableFreeSpace > m_.RequiredSpace) && currentDriveInfo_.IsWriteable);
+                return currentDriveInfo_.IsReady && ((currentDriveInfo_.AvailableFreeSpace > model_.RequiredSpace) && currentDriveInfo_.IsWriteable);
             }
         }
 
@@ -626,7 +626,7 @@ namespace Brivonix.Install
         {
             get
             {
-                if (m_.RequiredSpace > 0)
+                if (model_.RequiredSpace > 0)
                 {
                     return Visibility.Visible;
                 }
@@ -809,9 +809,9 @@ namespace Brivonix.Install
             {
                 this.executeProgress = e.OverallPercentage;
                 this.Progress = (this.cacheProgress + this.executeProgress) / this.progressPhases;
-                if (m_.Command.Display == Display.Embedded)
+                if (model_.Command.Display == Display.Embedded)
                 {
-                    m_.Engine.SendEmbeddedProgress(e.ProgressPercentage, this.Progress);
+                    model_.Engine.SendEmbeddedProgress(e.ProgressPercentage, this.Progress);
                 }
                 e.Result = this.Cancelled ? Result.Cancel : Result.Ok;
             }
@@ -825,7 +825,7 @@ namespace Brivonix.Install
         private void DetectBegin(object sender, DetectBeginEventArgs e)
         {
             this.State = e.Installed ? InstallationState.DetectedPresent : InstallationState.DetectedAbsent;
-            m_.PlannedAction = LaunchAction.Unknown;
+            model_.PlannedAction = LaunchAction.Unknown;
         }
 
         private void DetectComplete(object sender, DetectCompleteEventArgs e)
@@ -833,49 +833,49 @@ namespace Brivonix.Install
             ParseCommandLine();
 
             // Quick exit if uninstalling.
-            if (LaunchAction.Uninstall == m_.Command.Action)
+            if (LaunchAction.Uninstall == model_.Command.Action)
             {
-                m_.Engine.Log(LogLevel.Verbose, "Invoking automatic plan for uninstall");
-                WixBA.Plan(m_.Command.Action);
+                model_.Engine.Log(LogLevel.Verbose, "Invoking automatic plan for uninstall");
+                WixBA.Plan(model_.Command.Action);
                 return;
             }
 
-            if (LaunchAction.Help == m_.Command.Action)
+            if (LaunchAction.Help == model_.Command.Action)
             {
                 this.State = InstallationState.Applied;
-                m_.PlannedAction = m_.Command.Action;
+                model_.PlannedAction = model_.Command.Action;
                 WixBA.ShowHelp();
                 return;
             }
 
             if (0 <= e.Status)
             {
-                if (m_.Engine.EvaluateCondition("NETFRAMEWORK35_SP_LEVEL < 1"))
+                if (model_.Engine.EvaluateCondition("NETFRAMEWORK35_SP_LEVEL < 1"))
                 {
 
                     String errorMessage = Resources.InstallStrings.ErrorTitle + " requires the .NET Framework 3.5.1 Windows feature to be enabled.";
-                    m_.Engine.Log(LogLevel.Verbose, errorMessage);
-                    if (m_.Command.Display == Display.Full)
+                    model_.Engine.Log(LogLevel.Verbose, errorMessage);
+                    if (model_.Command.Display == Display.Full)
                     {
                         WixBA.Message(errorMessage);
                     }
-                    m_.Result = unchecked((int)0x80070643); // ERROR_INSTALL_FAILURE
+                    model_.Result = unchecked((int)0x80070643); // ERROR_INSTALL_FAILURE
                     this.State = InstallationState.Failed;
                 }
                 else
                 {
                     bool platformUnsupported = false;
-                    if (this.m_.OnlyX64 && !Environment.Is64BitOperatingSystem)
+                    if (this.model_.OnlyX64 && !Environment.Is64BitOperatingSystem)
                     {
                         try // all we are trying to do is display the message to the user if we can
                         {
                             uint ERROR_INSTALL_PLATFORM_UNSUPPORTED = 0x80070661;
                             Win32Exception win32Exception = new Win32Exception((int)ERROR_INSTALL_PLATFORM_UNSUPPORTED);
-                            if (m_.Command.Display == Display.Full)
+                            if (model_.Command.Display == Display.Full)
                             {
                                 WixBA.Message(win32Exception.Message);
                             }
-                            m_.Result = (int)ERROR_INSTALL_PLATFORM_UNSUPPORTED;
+                            model_.Result = (int)ERROR_INSTALL_PLATFORM_UNSUPPORTED;
                             this.State = InstallationState.Failed;
                             platformUnsupported = true;
                         }
@@ -896,21 +896,21 @@ namespace Brivonix.Install
                             this.State = InstallationState.DetectedUpgrade;
                         }
 
-                        if (LaunchAction.Layout == m_.Command.Action)
+                        if (LaunchAction.Layout == model_.Command.Action)
                         {
                             WixBA.PlanLayout();
                         }
-                        else if (Display.Full != m_.Command.Display)
+                        else if (Display.Full != model_.Command.Display)
                         {
-                            m_.Engine.Log(LogLevel.Verbose, "Invoking automatic plan for non-interactive mode.");
-                            WixBA.Plan(m_.Command.Action);
+                            model_.Engine.Log(LogLevel.Verbose, "Invoking automatic plan for non-interactive mode.");
+                            WixBA.Plan(model_.Command.Action);
                         }
                     }
                 }
             }
             else
             {
-                m_.Result = e.Status;
+                model_.Result = e.Status;
                 this.State = InstallationState.Failed;
             }
             if (InstallationState.Failed == this.State) WixBA.MaybeClose();
@@ -919,7 +919,7 @@ namespace Brivonix.Install
 
         private void PlanPackageBegin(object sender, PlanPackageBeginEventArgs e)
         {
-            if (m_.Engine.StringVariables.Contains("MbaNetfxPackageId") && e.PackageId.Equals(m_.Engine.StringVariables["MbaNetfxPackageId"], StringComparison.Ordinal))
+            if (model_.Engine.StringVariables.Contains("MbaNetfxPackageId") && e.PackageId.Equals(model_.Engine.StringVariables["MbaNetfxPackageId"], StringComparison.Ordinal))
             {
                 e.State = RequestState.None;
             }
@@ -936,11 +936,11 @@ namespace Brivonix.Install
             {
                 this.PreApplyState = this.State;
                 this.State = InstallationState.Applying;
-                m_.Engine.Apply(this.ViewWindowHandle);
+                model_.Engine.Apply(this.ViewWindowHandle);
             }
             else
             {
-                m_.Result = e.Status;
+                model_.Result = e.Status;
                 this.State = InstallationState.Failed;
                 WixBA.MaybeClose();
             }
@@ -994,8 +994,8 @@ namespace Brivonix.Install
             {
                 if (Environment.OSVersion.Version.Major < 10) // not windows 10
                 {
-                    m_.Engine.Log(LogLevel.Verbose, string.Format("Not running on Windows 10 ({0}.{1})", Environment.OSVersion.Version.Major, Environment.OSVersion.Version.Minor));
-                    m_.Engine.Log(LogLevel.Verbose, string.Format("Opening Generic Missing Redist Web HelpPage"));
+                    model_.Engine.Log(LogLevel.Verbose, string.Format("Not running on Windows 10 ({0}.{1})", Environment.OSVersion.Version.Major, Environment.OSVersion.Version.Minor));
+                    model_.Engine.Log(LogLevel.Verbose, string.Format("Opening Generic Missing Redist Web HelpPage"));
                     try
                     {
                         String assetUrl = @"http://help.example/missing-redist";
@@ -1005,8 +1005,8 @@ namespace Brivonix.Install
                     }
                     catch (Exception ex)
                     {
-                        m_.Engine.Log(LogLevel.Verbose, string.Format("Error opening URL for Generic Missing Redist Web HelpPage"));
-                        m_.Engine.Log(LogLevel.Verbose, ex.Message);
+                        model_.Engine.Log(LogLevel.Verbose, string.Format("Error opening URL for Generic Missing Redist Web HelpPage"));
+                        model_.Engine.Log(LogLevel.Verbose, ex.Message);
 
                         InstallerEventError installerEventError = new InstallerEventError("ExecutePackageComplete", ex);
                         installerEventError.Send();
@@ -1149,7 +1149,7 @@ namespace Brivonix.Install
 
         private void DisplayGenericErrorDialog(Microsoft.Tools.WindowsInstallerXml.Bootstrapper.ErrorEventArgs e)
         {
-            if (m_.Command.Display != Display.Full) return;
+            if (model_.Command.Display != Display.Full) return;
             InstallerGenericErrorDialogEvent genericDialogEvent = new InstallerGenericErrorDialogEvent();
             genericDialogEvent.Send();
             Result result = WixBA.ShowError(Brivonix.UI.Localisation.strings.CrashDetectedRestartRequired + "\n\n" + Brivonix.UI.Localisation.strings.CrashDetectedContactSupport+"\n\n"+e.ErrorCode+": "+e.ErrorMessage, 0);
@@ -1173,7 +1173,7 @@ namespace Brivonix.Install
                     DisplayGenericErrorDialog(e);
                     return;
                 case 1602:
-                    m_.Engine.Log(LogLevel.Verbose, string.Format("ExecuteError - User Refused Elevation: {0}, ({1})", e.ErrorMessage, e.ErrorType));
+                    model_.Engine.Log(LogLevel.Verbose, string.Format("ExecuteError - User Refused Elevation: {0}, ({1})", e.ErrorMessage, e.ErrorType));
                     break;
                 case 1722:
                     Installer1722ErrorEvent installer1722ErrorEvent = new Installer1722ErrorEvent(e.ErrorMessage, e.ErrorType, Environment.TickCount,InspectServices());
@@ -1211,7 +1211,7 @@ namespace Brivonix.Install
                     else
                     {
                         this.Message = e.ErrorMessage;
-                        if (m_.Command.Display == Display.Full)
+                        if (model_.Command.Display == Display.Full)
                         {
                             if (ErrorType.HttpServerAuthentication == e.ErrorType || ErrorType.HttpProxyAuthentication == e.ErrorType)
                             {
@@ -1257,7 +1257,7 @@ namespace Brivonix.Install
         /// <param name="e"></param>
         private void ApplyComplete(object sender, ApplyCompleteEventArgs e)
         {
-            m_.Result = e.Status;
+            model_.Result = e.Status;
             WixBA.MaybeClose();
 
             if (this.State != this.PreApplyState)
@@ -1283,7 +1283,7 @@ namespace Brivonix.Install
         /// <param name="e"></param>
         private void DetectUpdateBegin(object sender, DetectUpdateBeginEventArgs e)
         {
-            if (UpdateState.Failed != this.updateState_ && LaunchAction.Uninstall != m_.Command.Action && Display.Full == m_.Command.Display)
+            if (UpdateState.Failed != this.updateState_ && LaunchAction.Uninstall != model_.Command.Action && Display.Full == model_.Command.Display)
             {
                 this.updateState_ = UpdateState.Checking;
                 e.Result = Result.Ok;
@@ -1297,16 +1297,16 @@ namespace Brivonix.Install
         /// <param name="e"></param>
         private void DetectUpdate(object sender, DetectUpdateEventArgs e)
         {
-            m_.Engine.Log(LogLevel.Verbose, string.Format("Potential update v{0} from '{1}'; current version: v{2}", e.Version, e.UpdateLocation, m_.Version));
-            InstallerEventUpdate updateEvent = new InstallerEventUpdate(string.Format("Potential update v{0} from '{1}'; current version: v{2}", e.Version, e.UpdateLocation, m_.Version));
+            model_.Engine.Log(LogLevel.Verbose, string.Format("Potential update v{0} from '{1}'; current version: v{2}", e.Version, e.UpdateLocation, model_.Version));
+            InstallerEventUpdate updateEvent = new InstallerEventUpdate(string.Format("Potential update v{0} from '{1}'; current version: v{2}", e.Version, e.UpdateLocation, model_.Version));
             updateEvent.Send();
-            if (e.Version > m_.Version)
+            if (e.Version > model_.Version)
             {
-                m_.Engine.SetUpdate(null, e.UpdateLocation, e.Size, UpdateHashType.None, null);
+                model_.Engine.SetUpdate(null, e.UpdateLocation, e.Size, UpdateHashType.None, null);
                 this.updateState_ = UpdateState.Available;
                 e.Result = Result.Ok;
             }
-            else if (e.Version <= m_.Version)
+            else if (e.Version <= model_.Version)
             {
                 this.updateState_ = UpdateState.Current;
                 e.Result = Result.Cancel;
@@ -1323,11 +1323,11 @@ namespace Brivonix.Install
             if (UpdateState.Failed != this.updateState_ && 0 > e.Status)
             {
                 this.updateState_ = UpdateState.Failed;
-                m_.Engine.Log(LogLevel.Verbose, string.Format("Failed to locate an update, status of 0x{0:X8}. Re-detecting with updates disabled.", e.Status));
+                model_.Engine.Log(LogLevel.Verbose, string.Format("Failed to locate an update, status of 0x{0:X8}. Re-detecting with updates disabled.", e.Status));
 
-                m_.Engine.Detect();
+                model_.Engine.Detect();
             }
-            else if (LaunchAction.Uninstall == m_.Command.Action || UpdateState.Initializing == this.updateState_ || UpdateState.Checking == this.updateState_)
+            else if (LaunchAction.Uninstall == model_.Command.Action || UpdateState.Initializing == this.updateState_ || UpdateState.Checking == this.updateState_)
             {
                 this.updateState_ = UpdateState.Unknown;
             }
@@ -1354,7 +1354,7 @@ namespace Brivonix.Install
         private void ParseCommandLine()
         {
             //case-insensitive search for override in the built-in arguments list
-            String[] args = m_.Command.GetCommandLineArgs();
+            String[] args = model_.Command.GetCommandLineArgs();
 
             for (int inx = 0; args.Length > inx; ++inx)
             {
@@ -1398,11 +1398,11 @@ namespace Brivonix.Install
 
             string key = string.Format("{0}Time_{1}", prefix, id);
             string value = time.ToString();
-            m_.AddTelemetry(key, value);
+            model_.AddTelemetry(key, value);
 
             key = string.Format("{0}Result_{1}", prefix, id);
             value = "0x" + result.ToString("x");
-            m_.AddTelemetry(key, value);
+            model_.AddTelemetry(key, value);
         }
 
         // return true if the OK to cancel
