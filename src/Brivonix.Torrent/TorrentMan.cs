@@ -25,19 +25,19 @@ namespace Brivonix.Torrent
         {
           lock (torrents_)
           {
-            WeakReference local_1 = (WeakReference) null;
+            WeakReference reference = (WeakReference) null;
             // The map holds each Torrent weakly, so a hash whose torrent was collected returns
             // null, the same as an unknown hash.
-            if (torrents_.TryGetValue(hash, out local_1) && local_1.IsAlive)
-              return (Torrent) local_1.Target;
+            if (torrents_.TryGetValue(hash, out reference) && reference.IsAlive)
+              return (Torrent) reference.Target;
           }
           return (Torrent) null;
         }
 
         [HandleProcessCorruptedStateExceptions]
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0)
+        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
         {
-          if (A_0)
+          if (disposing)
           {
             this.Cleanup();
             GC.SuppressFinalize((object) this);
@@ -122,9 +122,9 @@ namespace Brivonix.Torrent
         }
 
         [HandleProcessCorruptedStateExceptions]
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0)
+        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
         {
-          if (A_0)
+          if (disposing)
           {
             this.Cleanup();
           }
