@@ -18,20 +18,20 @@ namespace Brivonix.Torrent
         unsafe void CleanupAndSuppressFinalize()
         {
           this.Cleanup();
-          GC.SuppressFinalize((object) this);
+          GC.SuppressFinalize(this);
         }
 
         public Torrent GetTorrentForHash(ulong hash)
         {
           lock (torrents_)
           {
-            WeakReference reference = (WeakReference) null;
+            WeakReference reference = null;
             // The map holds each Torrent weakly, so a hash whose torrent was collected returns
             // null, the same as an unknown hash.
             if (torrents_.TryGetValue(hash, out reference) && reference.IsAlive)
               return (Torrent) reference.Target;
           }
-          return (Torrent) null;
+          return null;
         }
 
         [HandleProcessCorruptedStateExceptions]
@@ -40,7 +40,7 @@ namespace Brivonix.Torrent
           if (disposing)
           {
             this.Cleanup();
-            GC.SuppressFinalize((object) this);
+            GC.SuppressFinalize(this);
           }
           else
           {
@@ -51,7 +51,7 @@ namespace Brivonix.Torrent
         public void Dispose()
         {
           this.Dispose(true);
-          GC.SuppressFinalize((object) this);
+          GC.SuppressFinalize(this);
         }
     }
 
@@ -86,7 +86,7 @@ namespace Brivonix.Torrent
                 // block is released here instead of leaking.
                 if (!constructed)
                 {
-                    NativeMethods.Delete((void*) memory, NativeSize);
+                    NativeMethods.Delete(memory, NativeSize);
                 }
             }
             pTorrentGen_ = pTorrentGen;
@@ -107,7 +107,7 @@ namespace Brivonix.Torrent
                     // The native state is freed before its memory block is deleted, and the field
                     // is then nulled so a second Cleanup does nothing.
                     NativeMethods.torrent_gen_free(pTorrentGen);
-                    NativeMethods.Delete((void*) pTorrentGen, NativeSize);
+                    NativeMethods.Delete(pTorrentGen, NativeSize);
                     pTorrentGen_ = null;
                 }
             }
@@ -137,7 +137,7 @@ namespace Brivonix.Torrent
         public void Dispose()
         {
           this.Dispose(true);
-          GC.SuppressFinalize((object) this);
+          GC.SuppressFinalize(this);
         }
     }
 }
