@@ -1,4 +1,4 @@
-// Stand-in for the native half of Brivonix.Torrent (the torrent engine, which is gone): the
+// Stand-in for the native half of Brivonix.Torrent (the torrent engine): the
 // opaque handle types, the generator block and the native entry points the managed half calls.
 // Handles are GCHandles of the managed engine objects in TorrentEngine.cs.
 using System;

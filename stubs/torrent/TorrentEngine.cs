@@ -1,4 +1,4 @@
-// Stand-in for the native torrent engine behind Brivonix.Torrent (the original is gone). It
+// Stand-in for the native torrent engine behind Brivonix.Torrent. It
 // writes and reads bencoded single-file .torrent files with SHA-1 pieces, checks the content
 // already on disk, fetches the missing pieces from the HTTP seed with Range requests and moves
 // Downloading -> Seeding. There is no peer protocol: nothing uploads, so the rate limits and
