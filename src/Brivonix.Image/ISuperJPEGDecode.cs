@@ -4,7 +4,7 @@ using System.Runtime.InteropServices;
 namespace Brivonix.Image
 {
 	/// <summary>
-	/// Decodes the block-transform data of a .tgt level (see Module1.DecompressSuperJPEGBasic for the layout).
+	/// Decodes the block-transform data of a .tgt level (see ImageNatives.DecompressSuperJPEGBasic for the layout).
 	/// </summary>
 	public interface ISuperJPEGDecode : IDisposable
 	{
@@ -19,10 +19,10 @@ namespace Brivonix.Image
 			blockOrdering_ = blockOrdering;
 			transform_ = transform;
 			bpp_ = bytesPerPixel;
-			if (Module1.HasSSE())
+			if (ImageNatives.HasSSE())
 			{
 				fixed (double* t = transform)
-					data_ = Module1.ConstructSSEWorkingData((SSEWorkingData*)Marshal.AllocHGlobal(sizeof(SSEWorkingData)), blockSize, t);
+					data_ = ImageNatives.ConstructSSEWorkingData((SSEWorkingData*)Marshal.AllocHGlobal(sizeof(SSEWorkingData)), blockSize, t);
 			}
 		}
 
@@ -38,8 +38,8 @@ namespace Brivonix.Image
 			fixed (byte* p = output)
 			{
 				if (data_ != null)
-					return Module1.DecompressSuperJPEGSSE(c, q, blockSize_, width, height, o, data_, bpp_, p);
-				return Module1.DecompressSuperJPEGBasic(c, q, blockSize_, width, height, o, t, bpp_, p);
+					return ImageNatives.DecompressSuperJPEGSSE(c, q, blockSize_, width, height, o, data_, bpp_, p);
+				return ImageNatives.DecompressSuperJPEGBasic(c, q, blockSize_, width, height, o, t, bpp_, p);
 			}
 		}
 	}

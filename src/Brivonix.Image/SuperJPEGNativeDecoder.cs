@@ -28,8 +28,8 @@ namespace Brivonix.Image
 			if (@as != null)
 			{
 				t = @as;
-				Module1.gz(t);
-				Module1.delete((void*)t);
+				ImageNatives.gz(t);
+				ImageNatives.delete((void*)t);
 				// Clearing the pointer makes later calls skip the free, so a second Dispose does
 				// not release the block twice.
 				data_ = null;

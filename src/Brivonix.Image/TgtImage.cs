@@ -99,7 +99,7 @@ namespace Brivonix.Image
 				float[] planes = new float[w * h * ch];
 				fixed (byte* p = s.Rgba)
 				fixed (float* o = planes, mp = m)
-					Module1.ProcessPixels(p, w * h, 4, o, ch, mp);
+					ImageNatives.ProcessPixels(p, w * h, 4, o, ch, mp);
 				int[] coef = new int[ch * bw * bh * n];
 				double[] block = new double[n];
 				for (int c = 0, at = 0; c < ch; c++)
@@ -136,7 +136,7 @@ namespace Brivonix.Image
 					float[] px = new float[w * h * 4];
 					fixed (byte* p = coded)
 					fixed (float* o = px, mp = m)
-						Module1.ProcessPixels(p, w * h, channels, o, 4, mp);
+						ImageNatives.ProcessPixels(p, w * h, channels, o, 4, mp);
 					Surface s = new Surface(w, h, null);
 					for (int k = 0; k < px.Length; k++)
 						s.Rgba[k] = (byte)Math.Max(0, Math.Min(255, Math.Round(px[k])));

@@ -2,7 +2,7 @@ using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Security;
 
-internal partial class Module1
+internal partial class ImageNatives
 {
     /// <summary>
     /// The SSE decoder takes an SSEWorkingData built by ConstructSSEWorkingData; HasSSE selects

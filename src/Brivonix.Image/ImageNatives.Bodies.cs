@@ -2,12 +2,12 @@ using System;
 using System.Runtime.InteropServices;
 
 /// <summary>
-/// Managed bodies of the natives declared in Brivonix.Image.cs (their native code is gone).
+/// Managed bodies of the natives declared in ImageNatives.cs (their native code is gone).
 /// Coefficients are laid out channel by channel, block by block (row-major), blockSize^2 per block
 /// in blockOrdering order; quant holds blockSize^2 steps per channel in natural (v, u) order;
 /// transform is the orthonormal basis T[v, u, y, x]; output is width*height*bpp interleaved bytes.
 /// </summary>
-internal partial class Module1
+internal partial class ImageNatives
 {
     internal static unsafe partial int DecompressSuperJPEGSSE(int* p0, double* p1, int p2, int p3, int p4, int* p5, SSEWorkingData* p6, int p7, byte* p8)
     {
