@@ -9,24 +9,24 @@ using System.Runtime.InteropServices;
 /// </summary>
 internal partial class ImageNatives
 {
-    internal static unsafe partial int DecompressSuperJPEGSSE(int* p0, double* p1, int p2, int p3, int p4, int* p5, SSEWorkingData* p6, int p7, byte* p8)
+    internal static unsafe partial int DecompressSuperJPEGSSE(int* coefficients, double* quant, int blockSize, int width, int height, int* blockOrdering, SSEWorkingData* data, int bytesPerPixel, byte* output)
     {
-        return DecompressSuperJPEGBasic(p0, p1, p2, p3, p4, p5, p6->Transform, p7, p8);
+        return DecompressSuperJPEGBasic(coefficients, quant, blockSize, width, height, blockOrdering, data->Transform, bytesPerPixel, output);
     }
 
-    internal static unsafe partial SSEWorkingData* ConstructSSEWorkingData(SSEWorkingData* p0, int p1, double* p2)
+    internal static unsafe partial SSEWorkingData* ConstructSSEWorkingData(SSEWorkingData* data, int blockSize, double* transform)
     {
-        long bytes = (long)p1 * p1 * p1 * p1 * sizeof(double);
-        p0->BlockSize = p1;
-        p0->Transform = (double*)Marshal.AllocHGlobal((IntPtr)bytes);
-        Buffer.MemoryCopy(p2, p0->Transform, bytes, bytes);
-        return p0;
+        long bytes = (long)blockSize * blockSize * blockSize * blockSize * sizeof(double);
+        data->BlockSize = blockSize;
+        data->Transform = (double*)Marshal.AllocHGlobal((IntPtr)bytes);
+        Buffer.MemoryCopy(transform, data->Transform, bytes, bytes);
+        return data;
     }
 
-    internal static unsafe partial void DestroySSEWorkingData(SSEWorkingData* p0)
+    internal static unsafe partial void DestroySSEWorkingData(SSEWorkingData* data)
     {
-        Marshal.FreeHGlobal((IntPtr)p0->Transform);
-        p0->Transform = null;
+        Marshal.FreeHGlobal((IntPtr)data->Transform);
+        data->Transform = null;
     }
 
     // The working-data path needs no special instructions in managed code.
@@ -35,44 +35,45 @@ internal partial class ImageNatives
         return true;
     }
 
-    /// <summary>Decodes p3 x p4 pixels of p7 channels in blocks of p2; returns the coefficients read.</summary>
-    internal static unsafe partial int DecompressSuperJPEGBasic(int* p0, double* p1, int p2, int p3, int p4, int* p5, double* p6, int p7, byte* p8)
+    /// <summary>Decodes width x height pixels of bytesPerPixel channels in blocks of blockSize; returns the coefficients read.</summary>
+    internal static unsafe partial int DecompressSuperJPEGBasic(int* coefficients, double* quant, int blockSize, int width, int height, int* blockOrdering, double* transform, int bytesPerPixel, byte* output)
     {
-        int n = p2 * p2, bw = (p3 + p2 - 1) / p2, bh = (p4 + p2 - 1) / p2, read = 0;
+        int n = blockSize * blockSize, bw = (width + blockSize - 1) / blockSize, bh = (height + blockSize - 1) / blockSize, read = 0;
         double[] coef = new double[n];
-        for (int c = 0; c < p7; c++)
+        for (int c = 0; c < bytesPerPixel; c++)
             for (int by = 0; by < bh; by++)
                 for (int bx = 0; bx < bw; bx++, read += n)
                 {
                     for (int k = 0; k < n; k++)
-                        coef[k] = p0[read + p5[k]] * p1[c * n + k];
-                    for (int y = 0; y < p2 && by * p2 + y < p4; y++)
-                        for (int x = 0; x < p2 && bx * p2 + x < p3; x++)
+                        coef[k] = coefficients[read + blockOrdering[k]] * quant[c * n + k];
+                    for (int y = 0; y < blockSize && by * blockSize + y < height; y++)
+                        for (int x = 0; x < blockSize && bx * blockSize + x < width; x++)
                         {
                             double v = 128;
                             for (int k = 0; k < n; k++)
-                                v += coef[k] * p6[k * n + y * p2 + x];
-                            p8[((by * p2 + y) * p3 + bx * p2 + x) * p7 + c] = (byte)Math.Max(0, Math.Min(255, Math.Round(v)));
+                                v += coef[k] * transform[k * n + y * blockSize + x];
+                            output[((by * blockSize + y) * width + bx * blockSize + x) * bytesPerPixel + c] = (byte)Math.Max(0, Math.Min(255, Math.Round(v)));
                         }
                 }
         return read;
     }
 
     /// <summary>
-    /// Colour transform: p1 pixels of p2 bytes in p0 become p4 floats each in p3, through the
-    /// p4 x (p2 + 1) matrix p5 (the last column is an offset).
+    /// Colour transform: pixelCount pixels of inputChannels bytes in input become outputChannels
+    /// floats each in output, through the outputChannels x (inputChannels + 1) matrix (the last
+    /// column is an offset).
     /// </summary>
-    internal static unsafe partial void ProcessPixels(byte* p0, int p1, int p2, void* p3, int p4, float* p5)
+    internal static unsafe partial void ProcessPixels(byte* input, int pixelCount, int inputChannels, void* output, int outputChannels, float* matrix)
     {
-        float* o = (float*)p3;
-        for (int i = 0; i < p1; i++)
-            for (int c = 0; c < p4; c++)
+        float* o = (float*)output;
+        for (int i = 0; i < pixelCount; i++)
+            for (int c = 0; c < outputChannels; c++)
             {
-                float* m = p5 + c * (p2 + 1);
-                float v = m[p2];
-                for (int k = 0; k < p2; k++)
-                    v += m[k] * p0[i * p2 + k];
-                o[i * p4 + c] = v;
+                float* m = matrix + c * (inputChannels + 1);
+                float v = m[inputChannels];
+                for (int k = 0; k < inputChannels; k++)
+                    v += m[k] * input[i * inputChannels + k];
+                o[i * outputChannels + c] = v;
             }
     }
 

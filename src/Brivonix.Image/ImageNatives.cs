@@ -9,26 +9,26 @@ internal partial class ImageNatives
     /// between it and DecompressSuperJPEGBasic.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    internal static unsafe partial int DecompressSuperJPEGSSE(int* p0, double* p1, int p2, int p3, int p4, int* p5, SSEWorkingData* p6, int p7, byte* p8);
+    internal static unsafe partial int DecompressSuperJPEGSSE(int* coefficients, double* quant, int blockSize, int width, int height, int* blockOrdering, SSEWorkingData* data, int bytesPerPixel, byte* output);
 
     [SuppressUnmanagedCodeSecurity]
-    internal static unsafe partial SSEWorkingData* ConstructSSEWorkingData(SSEWorkingData* p0, int p1, double* p2);
+    internal static unsafe partial SSEWorkingData* ConstructSSEWorkingData(SSEWorkingData* data, int blockSize, double* transform);
 
     /// <summary>
     /// Releases data made by ConstructSSEWorkingData.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    internal static unsafe partial void DestroySSEWorkingData(SSEWorkingData* p0);
+    internal static unsafe partial void DestroySSEWorkingData(SSEWorkingData* data);
 
     [SuppressUnmanagedCodeSecurity]
     [return: MarshalAs(UnmanagedType.U1)]
     internal static partial bool HasSSE();
 
     [SuppressUnmanagedCodeSecurity]
-    internal static unsafe partial int DecompressSuperJPEGBasic(int* p0, double* p1, int p2, int p3, int p4, int* p5, double* p6, int p7, byte* p8);
+    internal static unsafe partial int DecompressSuperJPEGBasic(int* coefficients, double* quant, int blockSize, int width, int height, int* blockOrdering, double* transform, int bytesPerPixel, byte* output);
 
     [SuppressUnmanagedCodeSecurity]
-    internal static unsafe partial void ProcessPixels(byte* p0, int p1, int p2, void* p3, int p4, float* p5);
+    internal static unsafe partial void ProcessPixels(byte* input, int pixelCount, int inputChannels, void* output, int outputChannels, float* matrix);
 
     /// <summary>
     /// Formats listed here are stored as fixed-size blocks; DDS_xxxA, DDS_Lxxx, DDS_LxxA, DDS_RGBx
