@@ -78,7 +78,7 @@ internal partial class ImageNatives
     }
 
     // The destructor call of "delete data_" (SuperJPEGNativeDecoder.FreeWorkingData).
-    internal static unsafe void gz(SSEWorkingData* p)
+    internal static unsafe void DestructSSEWorkingData(SSEWorkingData* p)
     {
         DestroySSEWorkingData(p);
     }

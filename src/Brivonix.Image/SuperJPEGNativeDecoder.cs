@@ -24,11 +24,11 @@ namespace Brivonix.Image
 		private unsafe void FreeWorkingData()
 		{
 			SSEWorkingData* t;
-			SSEWorkingData* @as = data_;
-			if (@as != null)
+			SSEWorkingData* data = data_;
+			if (data != null)
 			{
-				t = @as;
-				ImageNatives.gz(t);
+				t = data;
+				ImageNatives.DestructSSEWorkingData(t);
 				ImageNatives.delete((void*)t);
 				// Clearing the pointer makes later calls skip the free, so a second Dispose does
 				// not release the block twice.
