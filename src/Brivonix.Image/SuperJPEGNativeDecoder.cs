@@ -23,13 +23,11 @@ namespace Brivonix.Image
 
 		private unsafe void FreeWorkingData()
 		{
-			SSEWorkingData* t;
 			SSEWorkingData* data = data_;
 			if (data != null)
 			{
-				t = data;
-				ImageNatives.DestructSSEWorkingData(t);
-				ImageNatives.delete((void*)t);
+				ImageNatives.DestructSSEWorkingData(data);
+				ImageNatives.delete(data);
 				// Clearing the pointer makes later calls skip the free, so a second Dispose does
 				// not release the block twice.
 				data_ = null;
