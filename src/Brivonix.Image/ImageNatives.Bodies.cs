@@ -2,7 +2,7 @@ using System;
 using System.Runtime.InteropServices;
 
 /// <summary>
-/// Managed bodies of the natives declared in ImageNatives.cs (their native code is gone).
+/// Managed bodies of the natives declared in ImageNatives.cs.
 /// Coefficients are laid out channel by channel, block by block (row-major), blockSize^2 per block
 /// in blockOrdering order; quant holds blockSize^2 steps per channel in natural (v, u) order;
 /// transform is the orthonormal basis T[v, u, y, x]; output is width*height*bpp interleaved bytes.
