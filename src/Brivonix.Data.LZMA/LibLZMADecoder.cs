@@ -8,7 +8,7 @@ namespace Brivonix.Data
 		private unsafe lzma_stream* mpStreamDef;
 		private lzma_ret mDecoderSetupRet;
 		private bool mEndOfStream;
-		private unsafe void cl()
+		private unsafe void FreeStream()
 		{
 			lzma_stream* t = mpStreamDef;
 			if (t != (lzma_stream*)0)
@@ -28,7 +28,7 @@ namespace Brivonix.Data
 			// The native stream is freed only when disposing is true.
 			if (disposing)
 			{
-				cl();
+				FreeStream();
 			}
 		}
 		public void Dispose()
