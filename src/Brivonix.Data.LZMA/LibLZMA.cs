@@ -40,7 +40,7 @@ namespace Brivonix.Data
 	}
 
 	// The C runtime's free, for blocks from the unmanaged heap.
-	internal static class Module1
+	internal static class CRuntime
 	{
 		public static unsafe void free(void* block)
 		{

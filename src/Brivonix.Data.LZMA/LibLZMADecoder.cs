@@ -13,7 +13,7 @@ namespace Brivonix.Data
 			lzma_stream* t = mpStreamDef;
 			if (t != (lzma_stream*)0)
 			{
-				Module1.free(t);
+				CRuntime.free(t);
 				// Cleared after freeing so a repeated Dispose does not free the same block twice.
 				mpStreamDef = (lzma_stream*)(long)0;
 			}
