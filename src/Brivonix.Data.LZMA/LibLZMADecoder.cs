@@ -11,11 +11,11 @@ namespace Brivonix.Data
 		private unsafe void FreeStream()
 		{
 			lzma_stream* t = mpStreamDef;
-			if (t != (lzma_stream*)0)
+			if (t != null)
 			{
 				CRuntime.free(t);
 				// Cleared after freeing so a repeated Dispose does not free the same block twice.
-				mpStreamDef = (lzma_stream*)(long)0;
+				mpStreamDef = null;
 			}
 		}
 		[return: MarshalAs(UnmanagedType.U1)]
