@@ -10,10 +10,10 @@ namespace Brivonix.Data
 		private bool mEndOfStream;
 		private unsafe void FreeStream()
 		{
-			lzma_stream* t = mpStreamDef;
-			if (t != null)
+			lzma_stream* stream = mpStreamDef;
+			if (stream != null)
 			{
-				CRuntime.free(t);
+				CRuntime.free(stream);
 				// Cleared after freeing so a repeated Dispose does not free the same block twice.
 				mpStreamDef = null;
 			}
