@@ -8,14 +8,14 @@ namespace Brivonix.Data
 		private unsafe lzma_stream* mpStreamDef;
 		private lzma_ret mDecoderSetupRet;
 		private bool mEndOfStream;
-		private unsafe void cl()
+		private unsafe void FreeStream()
 		{
-			lzma_stream* t = mpStreamDef;
-			if (t != (lzma_stream*)0)
+			lzma_stream* stream = mpStreamDef;
+			if (stream != null)
 			{
-				Module1.free(t);
+				CRuntime.free(stream);
 				// Cleared after freeing so a repeated Dispose does not free the same block twice.
-				mpStreamDef = (lzma_stream*)(long)0;
+				mpStreamDef = null;
 			}
 		}
 		[return: MarshalAs(UnmanagedType.U1)]
@@ -28,7 +28,7 @@ namespace Brivonix.Data
 			// The native stream is freed only when disposing is true.
 			if (disposing)
 			{
-				cl();
+				FreeStream();
 			}
 		}
 		public void Dispose()

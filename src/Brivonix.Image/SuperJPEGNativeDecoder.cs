@@ -23,13 +23,11 @@ namespace Brivonix.Image
 
 		private unsafe void FreeWorkingData()
 		{
-			SSEWorkingData* t;
-			SSEWorkingData* @as = data_;
-			if (@as != null)
+			SSEWorkingData* data = data_;
+			if (data != null)
 			{
-				t = @as;
-				Module1.gz(t);
-				Module1.delete((void*)t);
+				ImageNatives.DestructSSEWorkingData(data);
+				ImageNatives.delete(data);
 				// Clearing the pointer makes later calls skip the free, so a second Dispose does
 				// not release the block twice.
 				data_ = null;

@@ -18,29 +18,29 @@ namespace Brivonix.Torrent
         unsafe void CleanupAndSuppressFinalize()
         {
           this.Cleanup();
-          GC.SuppressFinalize((object) this);
+          GC.SuppressFinalize(this);
         }
 
         public Torrent GetTorrentForHash(ulong hash)
         {
           lock (torrents_)
           {
-            WeakReference local_1 = (WeakReference) null;
+            WeakReference reference = null;
             // The map holds each Torrent weakly, so a hash whose torrent was collected returns
             // null, the same as an unknown hash.
-            if (torrents_.TryGetValue(hash, out local_1) && local_1.IsAlive)
-              return (Torrent) local_1.Target;
+            if (torrents_.TryGetValue(hash, out reference) && reference.IsAlive)
+              return (Torrent) reference.Target;
           }
-          return (Torrent) null;
+          return null;
         }
 
         [HandleProcessCorruptedStateExceptions]
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0)
+        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
         {
-          if (A_0)
+          if (disposing)
           {
             this.Cleanup();
-            GC.SuppressFinalize((object) this);
+            GC.SuppressFinalize(this);
           }
           else
           {
@@ -51,7 +51,7 @@ namespace Brivonix.Torrent
         public void Dispose()
         {
           this.Dispose(true);
-          GC.SuppressFinalize((object) this);
+          GC.SuppressFinalize(this);
         }
     }
 
@@ -86,7 +86,7 @@ namespace Brivonix.Torrent
                 // block is released here instead of leaking.
                 if (!constructed)
                 {
-                    NativeMethods.Delete((void*) memory, NativeSize);
+                    NativeMethods.Delete(memory, NativeSize);
                 }
             }
             pTorrentGen_ = pTorrentGen;
@@ -107,7 +107,7 @@ namespace Brivonix.Torrent
                     // The native state is freed before its memory block is deleted, and the field
                     // is then nulled so a second Cleanup does nothing.
                     NativeMethods.torrent_gen_free(pTorrentGen);
-                    NativeMethods.Delete((void*) pTorrentGen, NativeSize);
+                    NativeMethods.Delete(pTorrentGen, NativeSize);
                     pTorrentGen_ = null;
                 }
             }
@@ -122,9 +122,9 @@ namespace Brivonix.Torrent
         }
 
         [HandleProcessCorruptedStateExceptions]
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0)
+        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
         {
-          if (A_0)
+          if (disposing)
           {
             this.Cleanup();
           }
@@ -137,7 +137,7 @@ namespace Brivonix.Torrent
         public void Dispose()
         {
           this.Dispose(true);
-          GC.SuppressFinalize((object) this);
+          GC.SuppressFinalize(this);
         }
     }
 }
